@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Data;
+
+namespace Evnelor.Translator.WPF.Converters
+{
+    public class TotalSizeConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var group = value as CollectionViewGroup;
+            if (group != null)
+            {
+                double size = 0;
+                foreach (WrappedDownloadItem item in group.Items)
+                    size += Math.Round(item.Size / 1048576d);
+
+                return $"{size}mb";
+            }
+            else
+                return null;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return null;
+        }
+    }
+}
