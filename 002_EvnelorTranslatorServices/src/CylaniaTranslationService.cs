@@ -17,6 +17,7 @@ using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Configuration;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,37 +38,38 @@ namespace Evnelor.Translator.Services
         public const string PLATFORM_NAME = "windowsDesktop";
         private const string CHECK_SERVICE_AVAILABLE_URL = "https://api.backend.example/v2/api";
 
-        private const string SERVER_URL = "https://api.backend.example";
-        private const string TIME_URL = SERVER_URL + "/v2/api/v3/getActualTime";
-        private const string GET_LANGUAGES_URL = SERVER_URL + "/v2/api/v3/getLanguages";
-        private const string GET_LANGUAGE_MODELS_URL = SERVER_URL + "/v2/api/v3/languageModels?type=opennmt-desktop";
-        private const string TRANSLATE_URL = SERVER_URL + "/v2/api/v3/translate";
-        private const string GET_LEXICAL_MEANING_URL = SERVER_URL + "/v2/api/v3/getLexicalMeaning";
-        private const string GET_WORD_DICTIONARY_URL = SERVER_URL + "/v2/api/v3/wordDictionary";
-        private const string LOAD_MODEL_FILE = SERVER_URL + "/v2/static/";
-        private const string LOAD_IMAGE_FILE = SERVER_URL + "/v2/";
+        internal static readonly string SERVER_URL = ConfigurationManager.AppSettings["serverUrl"] ?? "https://api.backend.example";
+        private static readonly string ACCOUNTS_URL = ConfigurationManager.AppSettings["accountsUrl"] ?? "https://accounts.example";
+        private static readonly string TIME_URL = SERVER_URL + "/v2/api/v3/getActualTime";
+        private static readonly string GET_LANGUAGES_URL = SERVER_URL + "/v2/api/v3/getLanguages";
+        private static readonly string GET_LANGUAGE_MODELS_URL = SERVER_URL + "/v2/api/v3/languageModels?type=opennmt-desktop";
+        private static readonly string TRANSLATE_URL = SERVER_URL + "/v2/api/v3/translate";
+        private static readonly string GET_LEXICAL_MEANING_URL = SERVER_URL + "/v2/api/v3/getLexicalMeaning";
+        private static readonly string GET_WORD_DICTIONARY_URL = SERVER_URL + "/v2/api/v3/wordDictionary";
+        private static readonly string LOAD_MODEL_FILE = SERVER_URL + "/v2/static/";
+        private static readonly string LOAD_IMAGE_FILE = SERVER_URL + "/v2/";
 
-        private const string PARSE_IMAGE_URL = SERVER_URL + "/v2/api/v3/parseImage";
+        private static readonly string PARSE_IMAGE_URL = SERVER_URL + "/v2/api/v3/parseImage";
 
-        private const string TEXT_TO_SPEECH_URL = SERVER_URL + "/v2/api/v3/textToSpeech";
-        private const string SPEECHT_TO_TEXT_URL = SERVER_URL + "/v2/api/v3/speechToText";
-        private const string SEND_UNKNOWN_WORDS_URL = SERVER_URL + "/v2/api/v3/sendUnknownWords";
-        private const string CONVERT_DOCUMENT_URL = "https://api.backend.example/convertDocument";
+        private static readonly string TEXT_TO_SPEECH_URL = SERVER_URL + "/v2/api/v3/textToSpeech";
+        private static readonly string SPEECHT_TO_TEXT_URL = SERVER_URL + "/v2/api/v3/speechToText";
+        private static readonly string SEND_UNKNOWN_WORDS_URL = SERVER_URL + "/v2/api/v3/sendUnknownWords";
+        private static readonly string CONVERT_DOCUMENT_URL = SERVER_URL + "/convertDocument";
 
-        private const string VERSION_UPDATE_URL = "https://api.backend.example/api/versionUpdate/getVersionUpdateForApp";
-        private const string NEWS_URL = "https://api.backend.example/api/news/getNewsForApp";
-        private const string SUGGEST_TRANSLATE_URL = "https://api.backend.example/v2/api/v3/feedBackDictionary";
-        private const string TRANSLATE_WEBPAGE_URL = "https://api.backend.example/translateWebpageAPI";
+        private static readonly string VERSION_UPDATE_URL = SERVER_URL + "/api/versionUpdate/getVersionUpdateForApp";
+        private static readonly string NEWS_URL = SERVER_URL + "/api/news/getNewsForApp";
+        private static readonly string SUGGEST_TRANSLATE_URL = SERVER_URL + "/v2/api/v3/feedBackDictionary";
+        private static readonly string TRANSLATE_WEBPAGE_URL = SERVER_URL + "/translateWebpageAPI";
 
-        private const string GET_STORE_TOKEN_URL = "https://api.backend.example/v2/api/v3/getWindowsOneStoreToken";
-        private const string RECEIPT_URL = "https://accounts.example/v2/api/purchases/verifyWindowsReceipt";
-        private const string GET_SENTENCES_BY_WORD_URL = "https://api.backend.example/v2/api/v3/getSentencesByWord";
-        private const string CROSS_PROMOTIONS_URL = "https://api.backend.example/api/crossPromotionTable/config";
+        private static readonly string GET_STORE_TOKEN_URL = SERVER_URL + "/v2/api/v3/getWindowsOneStoreToken";
+        private static readonly string RECEIPT_URL = ACCOUNTS_URL + "/v2/api/purchases/verifyWindowsReceipt";
+        private static readonly string GET_SENTENCES_BY_WORD_URL = SERVER_URL + "/v2/api/v3/getSentencesByWord";
+        private static readonly string CROSS_PROMOTIONS_URL = SERVER_URL + "/api/crossPromotionTable/config";
         private const string BACKENSTER_H_NEW = "Basic YOUR_BASIC_CREDENTIALS";
         private const string BACKENSTER_H = "Bearer YOUR_BACKENSTER_TOKEN";
 
         internal static readonly string LANG_LIST_PATH = "lang_full_list.json";
-        private const string BACKENSTER_URL = "https://api.backend.example/api/app/config";
+        private static readonly string BACKENSTER_URL = SERVER_URL + "/api/app/config";
         private const string BACKENSTER_KEY = "YOUR_BACKENSTER_APP_KEY";
         internal static readonly string BACKENSTER_PATH = "configuration.bcknst";        
         internal static readonly string MODELS_JSON_PATH = "models_full_list.json";
@@ -79,7 +81,7 @@ namespace Evnelor.Translator.Services
         /// </summary>
         private static readonly string[] BackensterLangs = { "en", "ru", "de", "it", "es", "fr" };
 
-        private const string SERIAL_CHECK_URL = "https://accounts.example/v2/api/serial/check";
+        private static readonly string SERIAL_CHECK_URL = ACCOUNTS_URL + "/v2/api/serial/check";
 
         /// <summary>
         /// Falls back to a fixed id when settings hold no uuid; every install without one then
@@ -91,15 +93,15 @@ namespace Evnelor.Translator.Services
 
         public event DownloadModelProgressChangedEventHandler DownloadProgressChanged;
 
-        private const string FAVOUIRITE_URL = "https://accounts.example/v2/api/user/favorite";
-        private const string FAVOUIRITES_URL = "https://accounts.example/v2/api/user/favorites";
-        private const string TOKEN_URL = "https://accounts.example/v2/api/auth/getGuestToken";
-        private const string REGISTER_URL = "https://accounts.example/v2/api/auth/registration";
-        private const string RECOVER_PASSWORD_URL = "https://accounts.example/v2/api/auth/password/forgot";
-        private const string LOGIN_URL = "https://accounts.example/v2/api/auth/login";
-        private const string LOGOUT_URL = "https://accounts.example/v2/api/auth/logout";
+        private static readonly string FAVOUIRITE_URL = ACCOUNTS_URL + "/v2/api/user/favorite";
+        private static readonly string FAVOUIRITES_URL = ACCOUNTS_URL + "/v2/api/user/favorites";
+        private static readonly string TOKEN_URL = ACCOUNTS_URL + "/v2/api/auth/getGuestToken";
+        private static readonly string REGISTER_URL = ACCOUNTS_URL + "/v2/api/auth/registration";
+        private static readonly string RECOVER_PASSWORD_URL = ACCOUNTS_URL + "/v2/api/auth/password/forgot";
+        private static readonly string LOGIN_URL = ACCOUNTS_URL + "/v2/api/auth/login";
+        private static readonly string LOGOUT_URL = ACCOUNTS_URL + "/v2/api/auth/logout";
 
-        private const string USER_URL = "https://accounts.example/v2/api/user";
+        private static readonly string USER_URL = ACCOUNTS_URL + "/v2/api/user";
 
         private const string CYLANIA_H = "basic YOUR_BASIC_CREDENTIALS";
 
@@ -633,7 +635,7 @@ namespace Evnelor.Translator.Services
                 // Failure.
                 var finalPath = sendFileResult.Value.Split('/')[1]; // [UUID]/[FILENAME]
                 var reqId = CryptoHelper.GenerateKey();
-                var url = $"https://api.backend.example/parseDocumentStatic/{finalPath}?reqId={reqId}";
+                var url = $"{SERVER_URL}/parseDocumentStatic/{finalPath}?reqId={reqId}";
                 var fileName = Path.GetFileNameWithoutExtension(filePath);
                 var extension = Path.GetExtension(filePath);
                 var unixMilliseconds = DateTimeOffset.Now.ToUnixTimeMilliseconds();
@@ -2009,6 +2011,8 @@ namespace Evnelor.Translator.Services
                 }
 
                 downloadWebClient.Range = range;
+                var analytics = GSP.Get<IAnalyticsService>();
+                analytics?.RecordDownload(item, range, true);
                 downloadWebClient.DownloadFileAsync(new Uri(item.Url), reqId, item.LocalPath, item);
                 return true;
             }
@@ -2317,7 +2321,7 @@ namespace Evnelor.Translator.Services
             {
                 if (downloadItem != null && downloadItem.Language != null)
                 {
-                    var item = _installedItems.FirstOrDefault(x => x.LanguageCode == downloadItem.Language.TwoLetterCode && x.Type == downloadItem.Type && x.Version.Equals(downloadItem.Version));
+                    var item = _installedItems.FirstOrDefault(x => x.LanguageCode == downloadItem.Language.TwoLetterCode && x.Type == downloadItem.Type && x.Version == downloadItem.Version.ToString());
                     if (item != null)
                     {
                         _installedItems.Remove(item);

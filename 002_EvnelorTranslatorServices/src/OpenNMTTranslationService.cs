@@ -287,7 +287,7 @@ namespace Evnelor.Translator.Services
                         // Inner line breaks reach the engine as bare "\n".
                         wholePart = wholePart.Replace("\r", ""); //newline fix
 
-                        var inputText = Encoding.UTF8.GetBytes(wholePart);
+                        var inputText = Encoding.UTF8.GetBytes(wholePart + "\0");
                         // Plain UTF-8 bytes without a terminator.
                         var src = Encoding.UTF8.GetBytes(sourceLanguageCode);
                         var translationBuffer = new StringBuilder(_ctranslatorBufferSize, Int32.MaxValue); //number of bytes for translating text
@@ -314,7 +314,7 @@ namespace Evnelor.Translator.Services
                         if (_currentPair?.LinkedPair != null) //en-de, en-ru pair usage
                         {
                             unknownWordsBuffer = new StringBuilder(_ctranslatorBufferSize, Int32.MaxValue);
-                            inputText = Encoding.UTF8.GetBytes(translationBuffer.ToString().ToUpperFirstLetter());
+                            inputText = Encoding.UTF8.GetBytes(translationBuffer.ToString().ToUpperFirstLetter() + "\0");
                             translationBuffer.Clear();
                             if (_currentPair.LinkedPair.IsLangPack2Used)
                             {

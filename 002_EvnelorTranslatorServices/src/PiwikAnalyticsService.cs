@@ -17,7 +17,7 @@ namespace Evnelor.Translator.Services
     {
         private const string SiteDomain = "https://app.example";
 
-        private const string PiwikBaseUrl = "https://analytics.example/piwik.php";
+        private static readonly string PiwikBaseUrl = (System.Configuration.ConfigurationManager.AppSettings["analyticsUrl"] ?? "https://analytics.example") + "/piwik.php";
         /// <summary>
         /// Selects the site on the analytics server that receives all data.
         /// </summary>

@@ -157,7 +157,7 @@ namespace Evnelor.Translator.Services
 
                                 var img1 = SvgDocument.FromSvg<SvgDocument>(svgContent);
 
-                                img1.Draw().Save(filename, ImageFormat.Png);
+                                img1.Draw().Save(filename, System.Drawing.Imaging.ImageFormat.Png);
 
                                 result = new TranslatedImage()
                                 {

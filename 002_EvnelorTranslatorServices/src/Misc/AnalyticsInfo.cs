@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using System.Globalization;
 using System.Reflection;
+using System.Threading.Tasks;
 using Evnelor.Translator.Common;
 
 namespace Evnelor.Translator.Services.Misc
@@ -19,8 +20,16 @@ namespace Evnelor.Translator.Services.Misc
             platform = Environment.OSVersion.Platform.ToString();
             app_version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             app_store = "cylania";
+            LoadSettingsInfo();
+        }
 
+        /// <summary>
+        /// Reads the uid, user, licence and payment fields again, e.g. after signing in.
+        /// </summary>
+        public Task ReloadInfo() => Task.Run(() => LoadSettingsInfo());
 
+        private void LoadSettingsInfo()
+        {
             ISettingsService settingsService = GSP.Get<ISettingsService>();
 
             // Without a settings service, uid, user, licence and payment fields keep their
@@ -47,7 +56,7 @@ namespace Evnelor.Translator.Services.Misc
                         var expirationDate = GSP.Get<ISettingsService>().GetExpirationDate().Result;
                         // Dates in year 2000 or earlier, including the default DateTime, count as
                         // no licence and leave licence_end_date null.
-                        if (expirationDate.Year > 2000)
+                        if (expirationDate?.Year > 2000)
                         {
                             licence_end_date = expirationDate;
                         }
