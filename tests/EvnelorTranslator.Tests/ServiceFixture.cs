@@ -26,7 +26,7 @@ namespace Evnelor.Translator.Tests
             if (!IsListening())
             {
                 var dll = Directory.GetFiles(Path.Combine(RepoRoot, "stubs", "Backend", "bin"), "Backend.dll", SearchOption.AllDirectories).First();
-                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ServerUrl}")
+                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ServerUrl} --BackendDataDir \"{Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))}\"")
                 {
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(dll),

@@ -59,6 +59,12 @@ namespace Evnelor.Translator.Common
         Task<bool> DeleteFavourite(long id);
 
         Task<FavouritesResponse> GetFavourites(int limit, long time);
+
+        /// <summary>
+        /// Sends the user's better translation (target) of source for the engine's translatedText;
+        /// true when the backend took it.
+        /// </summary>
+        bool SuggestTranslation(string from, string to, string source, string translatedText, string target, string translatorName);
     }
 
     public interface IOfflineTranslationService : ITranslationService, IImageTranslationService
@@ -248,5 +254,11 @@ namespace Evnelor.Translator.Common
     public interface ITaggerService
     {
         string[] GetAvailableLangs();
+
+        /// <summary>
+        /// The words of the text in order, each with its start in the text and its part of speech
+        /// (NOUN, VERB, ADJ, ...). Throws ArgumentException for a language GetAvailableLangs lacks.
+        /// </summary>
+        List<(int Start, string Word, string PartOfSpeech)> Tag(string text, string twoLetterCode);
     }
 }
