@@ -1,7 +1,6 @@
 using System.Windows;
 using System;
 using System.Linq;
-using Evnelor.Translator.Model;
 
 namespace Evnelor.Translator.WPF
 {

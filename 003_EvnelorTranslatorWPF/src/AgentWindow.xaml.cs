@@ -383,7 +383,7 @@ namespace Evnelor.Translator.WPF
                                     // must return true for translation to go on.
                                     if (isOfflineTranslate && !fullVersion)
                                     {
-                                        fullVersion = await TranslateHelper.PurchaseFullVersion1(noDialog: false);
+                                        fullVersion = await TranslateHelper.PurchaseFullVersion1(linkClick: false, needDemo: true);
                                         if (!fullVersion)
                                         {
                                             StaysOpen = temp;

@@ -359,7 +359,7 @@ namespace Evnelor.Translator.WPF
             TargetLanguage = temp;
         }
 
-        private void speakImage_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private async void speakImage_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -381,7 +381,7 @@ namespace Evnelor.Translator.WPF
                         {
                             // The part is spoken with the fixed "en_GB" voice, including its quote
                             // characters.
-                            var result = SpeakHelper.Instance.Speak(part, "en_GB", null);
+                            var result = await SpeakHelper.Instance.Speak(part, "en_GB", null);
                             if (result)
                             {
                                 speakImage.Source = _stopSpeakBitmap;
@@ -548,7 +548,7 @@ namespace Evnelor.Translator.WPF
             btnStopSpeakSource.Visibility = btnSpeakSource.Visibility = Visibility.Collapsed;
         }
 
-        private void btnSpeak_Click(object sender, RoutedEventArgs e)
+        private async void btnSpeak_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -561,7 +561,7 @@ namespace Evnelor.Translator.WPF
                     var lang = SourceLanguage;
                     if (lang != null && !string.IsNullOrWhiteSpace(text))
                     {
-                        var result = SpeakHelper.Instance.Speak(text, lang, null);
+                        var result = await SpeakHelper.Instance.Speak(text, lang, null);
                         if (result)
                         {
                             // The main button stays disabled until SpeakCompleted re-enables it.

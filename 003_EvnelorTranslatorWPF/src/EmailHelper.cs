@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using Evnelor.Translator.Common;
+using Evnelor.Translator.Services;
 using Evnelor.Translator.Services.Misc;
 using System.Threading.Tasks;
 using System;

@@ -8,7 +8,8 @@ namespace Evnelor.Translator.WPF
         Downloading,
         Paused,
         Installed,
-        HasUpdate
+        HasUpdate,
+        InQueue
     }
 
     public enum SettingsTabs

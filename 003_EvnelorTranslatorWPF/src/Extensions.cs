@@ -100,7 +100,7 @@ namespace Evnelor.Translator.WPF
         /// Recursive. Matches from deeper levels come first, then direct children, and Union drops
         /// duplicates by default equality.
         /// </summary>
-        public static IEnumerable<T> GetElementsOfType<T>(DependencyObject parent) where T : class
+        public static IEnumerable<T> GetElementsOfType<T>(this DependencyObject parent) where T : class
         {
             var items = LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>().ToList();
             return items.SelectMany(GetElementsOfType<T>).Union(items.OfType<T>());

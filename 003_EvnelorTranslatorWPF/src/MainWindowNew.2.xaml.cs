@@ -14,7 +14,7 @@ namespace Evnelor.Translator.WPF
     using System.Windows.Input;
     using System.Windows.Media;
     using Evnelor.Translator.Common;
-    using Evnelor.Translator.Services.Logger;
+    using static Evnelor.Translator.Services.Logger;
     using Evnelor.Translator.Services.Misc;
     using Path = System.IO.Path;
 

@@ -16,14 +16,11 @@ using System.Windows.Media.Imaging;
 using System.Windows.Xps;
 using Microsoft.Win32;
 using Evnelor.Translator.Common;
-using Evnelor.Translator.Services.Logger;
+using static Evnelor.Translator.Services.Logger;
 using Evnelor.Translator.Services.Misc;
-using Evnelor.Translator.Services.Services.DictionaryService;
-using Evnelor.Translator.Services.Services.ImageCollectionService;
 using Evnelor.Translator.WPF.Properties;
 using Application = System.Windows.Application;
 using Bitmap = System.Drawing.Bitmap;
-using ConfigurationManager = Evnelor.Translator.WPF.Utils.ConfigurationManager;
 using DataFormats = System.Windows.DataFormats;
 using FlowDocument = System.Windows.Documents.FlowDocument;
 using MessageBox = System.Windows.MessageBox;
@@ -88,7 +85,7 @@ namespace Evnelor.Translator.WPF
             catch (Exception ex)
             {
                 // Failures are logged and shown to the user but not rethrown.
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
                 MessageBox.Show(string.Format("{0} {1}\n{2} {3}",
                         Application.Current.TryFindResource("msgErrorContent"), ex.Message,
                         Application.Current.TryFindResource("msgDetailsContent"), ex),
@@ -337,7 +334,7 @@ namespace Evnelor.Translator.WPF
             {
                 // I/O errors show only the message; other errors also show the full exception
                 // text.
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
                 MessageBox.Show(
                     $"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}",
                     $"{Application.Current.TryFindResource("_loc_alert_title_error")}",
@@ -346,7 +343,7 @@ namespace Evnelor.Translator.WPF
             }
             catch (Exception ex)
             {
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
                 MessageBox.Show(
                     $"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}\n{Application.Current.TryFindResource("msgDetailsContent")} {ex}",
                     $"{Application.Current.TryFindResource("_loc_alert_title_error")}",
@@ -432,7 +429,7 @@ namespace Evnelor.Translator.WPF
             }
             catch (Exception ex)
             {
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
                 _analyticsService?.RecordEvent("Main screen", "Print error", new Dictionary<String, Object> { { "error", ex.Message } });
                 MessageBox.Show(string.Format("{0} {1}\n{2} {3}",
                         Application.Current.TryFindResource("msgErrorContent"), ex.Message,
@@ -453,7 +450,7 @@ namespace Evnelor.Translator.WPF
             }
             catch (Exception ex)
             {
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
             }
         }
 
@@ -466,12 +463,12 @@ namespace Evnelor.Translator.WPF
             {
                 try
                 {
-                    Log.Log?.Info("MainWindow ReadLicenseInfo started");
-                    Log.Log?.Info("MainWindow ReadLicenseInfo finished");
+                    Log?.Info("MainWindow ReadLicenseInfo started");
+                    Log?.Info("MainWindow ReadLicenseInfo finished");
                 }
                 catch (Exception ex)
                 {
-                    Log.Log.Warn(ex.Message, ex);
+                    Log.Warn(ex.Message, ex);
                     _analyticsService?.RecordException(ex);
                 }
                 finally
@@ -648,7 +645,7 @@ namespace Evnelor.Translator.WPF
             {
                 // A layout file that fails part way leaves the values assigned up to that point in
                 // place.
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
             }
         }
 
@@ -688,7 +685,7 @@ namespace Evnelor.Translator.WPF
             }
             catch (Exception ex)
             {
-                Log.Log.Warn(ex.Message, ex);
+                Log.Warn(ex.Message, ex);
             }
         }
 

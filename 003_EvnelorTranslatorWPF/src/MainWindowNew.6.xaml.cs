@@ -14,17 +14,11 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 
 using Evnelor.Translator.Common;
-using Evnelor.Translator.Common.Analytics;
-using Evnelor.Translator.Common.Analytics.Models;
-using Evnelor.Translator.Common.SpeechRecognition;
-using Evnelor.Translator.Extensions;
 using Evnelor.Translator.Services;
-using Evnelor.Translator.Services.ProcessingCore;
 
 using static Evnelor.Translator.Services.Logger;
 
 using DataFormats = System.Windows.Forms.DataFormats;
-using WindowNew = Evnelor.Translator.Services.WindowNew;
 
 
 namespace Evnelor.Translator.WPF
@@ -404,11 +398,11 @@ namespace Evnelor.Translator.WPF
             rtbSource.ContextMenu = rtbSourceContextMenu;
 
             btnClearSource = CreateButton(btnClearSource_Click);
-            btnRecognizeSpeech = CreateButton(btnRecognizeSpeech_Click);
-            btnPhoto = CreateButton(btnPhoto_Click);
-            btnDocument = CreateButton(btnDocument_Click);
-            btnAudioFile = CreateButton(btnAudioFile_Click);
-            btnOpenSite = CreateButton(btnOpenSite_Click);
+            btnRecognizeSpeech = CreateButton(btnRecognize_Click);
+            btnPhoto = CreateButton(btnImage_Click);
+            btnDocument = CreateButton(btnFile_Click);
+            btnAudioFile = CreateButton(btnOpenAudio_Click);
+            btnOpenSite = CreateButton(LangLabelClick);
             btnPaste = CreateButton(btnPaste_Click);
             btnCopySourceText = CreateButton(btnCopyText_Click);
             btnSpeakSource = CreateButton(btnSpeak_Click);

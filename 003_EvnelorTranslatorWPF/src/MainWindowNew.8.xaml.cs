@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Evnelor.Translator.Common;
 using Evnelor.Translator.Services;
-using Evnelor.Translator.Services.Logger;
+using static Evnelor.Translator.Services.Logger;
 
 namespace Evnelor.Translator.WPF
 {
@@ -103,7 +103,7 @@ namespace Evnelor.Translator.WPF
         /// An async void method cannot be awaited, so callers can't tell when it finishes. Failures
         /// are only logged.
         /// </summary>
-        private async void FetchFavourites()
+        public async void SyncBookmarks()
         {
             try
             {

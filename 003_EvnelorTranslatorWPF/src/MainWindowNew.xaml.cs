@@ -16,7 +16,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Evnelor.Translator.Common;
 using Evnelor.Translator.Services;
-using Evnelor.Translator.Services.Logger;
+using static Evnelor.Translator.Services.Logger;
 using Evnelor.Translator.Services.Misc;
 using Evnelor.Translator.WPF.Misc;
 

@@ -14,7 +14,6 @@ using System.IO;
 using Microsoft.Win32;
 using System.Speech.Recognition;
 using System.Windows.Interop;
-using Xceed.Wpf.Toolkit.Zoombox;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Application = System.Windows.Application;
@@ -23,7 +22,6 @@ using MessageBox = System.Windows.MessageBox;
 using NAudio.Wave;
 using Evnelor.Translator.Common;
 using static Evnelor.Translator.Services.Logger;
-using static Evnelor.Translator.WPF.ListBoxImagesViewItem;
 using static Evnelor.Translator.WPF.SettingsHelper;
 using Clipboard = System.Windows.Clipboard;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
@@ -377,7 +375,7 @@ namespace Evnelor.Translator.WPF
                 }
 
                 if (isOfflineTranslate &&
-                    !await TranslateHelper.PurchaseFullVersion1(failedCheck: false, showMessage: true))
+                    !await TranslateHelper.PurchaseFullVersion1(linkClick: false, needDemo: true))
                 {
                     return;
                 }
@@ -405,7 +403,7 @@ namespace Evnelor.Translator.WPF
 
                         var error = await DoAsyncWithWaiter(() =>
                         {
-                            var service = isOfflineTranslate ? _offlineTranslationService : _onlineTranslationService;
+                            var service = isOfflineTranslate ? (IImageTranslationService)_offlineTranslationService : _onlineTranslationService;
                             imageResult = service.TranslateImage(fileInfo.FullName, sourceLanguageCode, targetLanguageCode);
 
                             var offlineImageService = GSP.Get<IImageOfflineTranslationService>();

@@ -1,7 +1,5 @@
 using Evnelor.Translator.Common;
 using Evnelor.Translator.Services;
-using Evnelor.Translator.WPF.Pages;
-using Evnelor.Translator.WPF.Services;
 using Evnelor.Translator.WPF.Views.ViewModels;
 using log4net;
 using System;

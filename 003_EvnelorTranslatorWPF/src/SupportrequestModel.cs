@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.ComponentModel;
 using System.Reflection;
-using Evnelor.Translator.Model;
 
 namespace Evnelor.Translator.WPF
 {

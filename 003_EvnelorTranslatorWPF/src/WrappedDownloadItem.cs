@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Evnelor.Translator.Common.OneNote;
 using Evnelor.Translator.Common;
 
 namespace Evnelor.Translator.WPF

@@ -49,7 +49,7 @@ app.MapGet("/v2/api/v3/getLanguages", (string code) =>
     var ui = Texts.Find(code)?.Code ?? "en";
     return Ok(Texts.Langs.Select(l => new
     {
-        full_Code = l.Full_Code, code_Alpha_1 = l.Code, englishName = l.Names.GetValueOrDefault(ui) ?? l.Names["en"], codeName = l.Names[l.Code], flagPath = l.Full_Code,
+        full_Code = l.Full_Code, code_Alpha_1 = l.Code, englishName = l.Names.GetValueOrDefault(ui) ?? l.Names["en"], codeName = l.Names[l.Code], flagPath = "flags/" + l.Code,
         modes = l.Modes.Select(m => new { name = m, value = true }).Append(new { name = "Image recognition", value = Ocr.Has(l) })
     }));
 });

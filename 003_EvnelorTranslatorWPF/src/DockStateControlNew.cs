@@ -1,0 +1,39 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace Evnelor.Translator.WPF
+{
+    /// <summary>
+    /// Three toggles that show or hide the source pane (left), the target pane (centre) and the
+    /// side panel (right); all start shown. Each toggle raises its event when it changes, with
+    /// the toggle as the sender.
+    /// </summary>
+    public class DockStateControlNew : StackPanel
+    {
+        internal readonly ToggleButton leftButton;
+        internal readonly ToggleButton centerButton;
+        internal readonly ToggleButton rightButton;
+
+        public DockStateControlNew()
+        {
+            Orientation = Orientation.Horizontal;
+            leftButton = AddToggle((s, e) => HeaderChecked?.Invoke(s, e));
+            centerButton = AddToggle((s, e) => FooterChecked?.Invoke(s, e));
+            rightButton = AddToggle((s, e) => SidebarChecked?.Invoke(s, e));
+        }
+
+        public event RoutedEventHandler HeaderChecked;
+        public event RoutedEventHandler FooterChecked;
+        public event RoutedEventHandler SidebarChecked;
+
+        private ToggleButton AddToggle(RoutedEventHandler changed)
+        {
+            var toggle = new ToggleButton { IsChecked = true };
+            toggle.Checked += changed;
+            toggle.Unchecked += changed;
+            Children.Add(toggle);
+            return toggle;
+        }
+    }
+}
