@@ -95,6 +95,10 @@ namespace Evnelor.Translator.WPF
                 if (activateResult.HasValue && activateResult.Value)
                 {
                     isActivated = true;
+                    // With the user signed in, a code typed in the dialog goes to the licence
+                    // check, whose answer is shown once the dialog has closed.
+                    if (!string.IsNullOrWhiteSpace(activationWindow.Model.ActivationCode))
+                        await ActivateLicense(activationWindow.Model.ActivationCode);
                 }
             }
             catch (Exception exception)

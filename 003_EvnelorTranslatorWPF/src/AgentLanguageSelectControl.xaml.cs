@@ -40,13 +40,13 @@ namespace Evnelor.Translator.WPF
         }
         public Predicate<object> FilterPredicate { get; set; }
         /// <summary>
-        /// If FilterPredicate is null, Accepted keeps its default of true, so every item passes.
+        /// If FilterPredicate is null, only the typed filter applies. This handler makes the view's
+        /// Filter non-null, so UpdateLangListBox never installs LanguageFilter: it is applied here.
         /// </summary>
         private void LangCollection_Filter(object sender, FilterEventArgs e)
         {
             var predicate = FilterPredicate;
-            if (predicate != null)
-                e.Accepted = predicate(e.Item);
+            e.Accepted = (predicate == null || predicate(e.Item)) && LanguageFilter(e.Item);
         }
 
         public object SelectedItem

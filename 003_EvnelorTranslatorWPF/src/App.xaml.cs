@@ -202,7 +202,8 @@ namespace Evnelor.Translator.WPF
         /// </summary>
         public void ApplyLocalization(bool enableLocalization)
         {
-            string[] locCodes = SettingsHelper.GetSetting("availableLocales").Split(',');
+            // Without the appSettings entry only English is offered.
+            string[] locCodes = (SettingsHelper.GetSetting("availableLocales") ?? "en").Split(',');
             foreach (string locCode in locCodes)
             {
                 try

@@ -101,8 +101,8 @@ namespace Evnelor.Translator.WPF
             Task.Run(async () =>
             {
                 var acceptInfo = await settingsService.GetActivationInfo();
-                // A null IsActivated counts as not activated.
-                IsDownloadBannerEnabled = acceptInfo.IsActivated == true;
+                // A null IsActivated counts as not activated, and only then the banner shows.
+                IsDownloadBannerEnabled = acceptInfo.IsActivated != true;
             });
 
         }

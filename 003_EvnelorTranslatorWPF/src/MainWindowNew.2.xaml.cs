@@ -36,12 +36,13 @@ namespace Evnelor.Translator.WPF
             if (!string.IsNullOrWhiteSpace(fileName) && File.Exists(fileName))
             {
                 var extension = Path.GetExtension(fileName);
-                _analyticsService?.RecordEvent("Main screen", "Open file", new Dictionary<string, object>() { { "format:", extension } });
+                _analyticsService?.RecordEvent("Main screen", "Open file", new Dictionary<string, object>() { { "format", extension } });
 
                 switch (extension)
                 {
                     case ".bmp":
                     case ".jpg":
+                    case ".png":
                         _currentImageFileName = fileName;
                         OpenImage(fileName);
                         break;
@@ -402,7 +403,9 @@ namespace Evnelor.Translator.WPF
             }
             else
             {
-                if (e.AddedItems.Count > 0)
+                // The TargetLanguage setter's own SelectedItem assignment comes back here and is
+                // skipped, so a swap keeps the texts it moves.
+                if (e.AddedItems.Count > 0 && e.AddedItems[0] != TargetLanguage)
                 {
                     var previousLanguage = TargetLanguage;
                     // Any target selection, even of the same language, clears the result. A source
@@ -515,8 +518,8 @@ namespace Evnelor.Translator.WPF
 
         private async void btnShare_Click(object sender, RoutedEventArgs e)
         {
-            var title = $"{Application.Current.FindResource("_loc_mac_cylania")}";
-            var content = $"{Application.Current.FindResource("txtSourceText")} \n{SourceText} \n\n{Application.Current.FindResource("txtResult")} \n{TargetText}";
+            var title = $"{Application.Current.TryFindResource("_loc_mac_cylania")}";
+            var content = $"{Application.Current.TryFindResource("txtSourceText")} \n{SourceText} \n\n{Application.Current.TryFindResource("txtResult")} \n{TargetText}";
             await ShareText(title, content);
             _analyticsService?.RecordEvent("Main screen", "Click Share button");
         }

@@ -673,6 +673,13 @@ namespace Evnelor.Translator.WPF
 
                 if (!String.IsNullOrWhiteSpace(dictionaryWord))
                     this.dictionaryControl.GetDictionaryAndMeanings(dictionaryWord, SourceLanguage, TargetLanguage);
+                else
+                {
+                    // With no word to look up, the panel's own search still gets the window's
+                    // languages.
+                    this.dictionaryControl.SourceLanguage = SourceLanguage;
+                    this.dictionaryControl.TargetLanguage = TargetLanguage;
+                }
             }
         }
 

@@ -323,7 +323,7 @@ namespace Evnelor.Translator.WPF
                     _fileHasChanges = false;
 
                     retval = true;
-                    _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "format:", extension } });
+                    _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "format", extension } });
                 }
                 else
                 {
@@ -339,7 +339,7 @@ namespace Evnelor.Translator.WPF
                     $"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}",
                     $"{Application.Current.TryFindResource("_loc_alert_title_error")}",
                     MessageBoxButton.OK, MessageBoxImage.Error);
-                _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "error:", ex.Message } });
+                _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "error", ex.Message } });
             }
             catch (Exception ex)
             {
@@ -348,7 +348,7 @@ namespace Evnelor.Translator.WPF
                     $"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}\n{Application.Current.TryFindResource("msgDetailsContent")} {ex}",
                     $"{Application.Current.TryFindResource("_loc_alert_title_error")}",
                     MessageBoxButton.OK, MessageBoxImage.Error);
-                _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "error:", ex.Message } });
+                _analyticsService?.RecordEvent("Main screen", "Save file", new Dictionary<string, object> { { "error", ex.Message } });
             }
 
             return retval;
@@ -696,9 +696,12 @@ namespace Evnelor.Translator.WPF
                 if (Languages != null)
                 {
                     // FirstOrDefault leaves a language null when the history code is not in the
-                    // list.
+                    // list. As in a swap, the item's languages do not start a translation of the
+                    // text still shown; the item's texts follow.
+                    _isSwaping = true;
                     SourceLanguage = Languages.FirstOrDefault(l => l.Code == selectedItem.SourceLanguageCode);
                     TargetLanguage = Languages.FirstOrDefault(l => l.Code == selectedItem.TargetLanguageCode);
+                    _isSwaping = false;
                 }
 
                 SourceText = selectedItem.SourceText;

@@ -150,8 +150,8 @@ namespace Evnelor.Translator.WPF
             if (item != null)
             {
                 // Local state changes first so the list reacts before the network call.
-                // FavouriteId is assigned only after the server answers. On failure it keeps its
-                // previous value and the error is only logged.
+                // FavouriteId is assigned and stored only after the server answers. On failure it
+                // keeps its previous value and the error is only logged.
                 _bookmarks.Add(item);
                 txtBookmarksPrompt.Visibility = Visibility.Collapsed;
                 item.IsFavourite = true;
@@ -163,6 +163,7 @@ namespace Evnelor.Translator.WPF
                     var time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     var id = await _onlineTranslationService.AddFavourite(time, item.SourceText, item.TargetText, item.SourceLanguageCode, item.TargetLanguageCode);
                     item.FavouriteId = id;
+                    _storageService.UpdateHistoryItem(item);
                 }
                 catch (Exception ex)
                 {
@@ -360,6 +361,12 @@ namespace Evnelor.Translator.WPF
                 {
                     translateResult = await TranslatePdf(translateParams, cancellationToken);
                 }, false, progressData);
+                // The text read from the PDF and its translation are shown in the editors.
+                if (translateResult.IsSuccess)
+                {
+                    SourceText = translateParams.SourceText;
+                    TargetText = translateResult.ResultText;
+                }
             }
             else if (fileInfo.Extension == ".docx")
             {
@@ -386,10 +393,20 @@ namespace Evnelor.Translator.WPF
                         }
                     }, false, progressData);
                 }
+                else
+                {
+                    // Offline the document's plain text is translated.
+                    await DoAsyncWithWaiter(async () =>
+                    {
+                        translateParams.SourceText = ConvertHelper.ReadDocxFile(translateParams.SourceFileInfo.FullName);
+                        translateResult = await TranslateDocx(translateParams, cancellationToken);
+                    }, false, progressData);
+                    SourceText = translateParams.SourceText;
+                }
 
                 // Results go into the editors only when the converted source RTF is under 5400
-                // characters. With offline translation the block above is skipped, and
-                // translateResult keeps its initial state.
+                // characters. With offline translation there is no RTF, and the plain texts are
+                // shown.
                 if (translateResult.IsSuccess && rtfContent.Length < 5400)
                 {
                     if (!string.IsNullOrWhiteSpace(rtfContent))

@@ -6,9 +6,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 using Microsoft.Win32;
@@ -337,20 +340,22 @@ namespace Evnelor.Translator.WPF
             Resources.Add(typeof(TextBox), textBoxStyle);
 
             // Tool bar
-            btnAgent = CreateButton(btnAgent_Click);
-            btnNew = CreateButton(btnNew_Click);
-            btnOpen = CreateButton(btnOpen_Click);
-            btnSave = CreateButton(btnSave_Click);
-            btnPrint = CreateButton(btnPrint_Click);
+            btnAgent = CreateButton(btnAgent_Click, "_loc_main_agent");
+            btnNew = CreateButton(btnNew_Click, "_loc_main_new");
+            btnOpen = CreateButton(btnOpen_Click, "_loc_menu_open");
+            btnSave = CreateButton(btnSave_Click, "_loc_menu_save");
+            btnPrint = CreateButton(btnPrint_Click, "_loc_main_print");
             selectSourceLanguage = new LanguageSelectControlNew();
-            btnSwap = CreateButton(btnSwap_Click);
+            selectSourceLanguage.SelectionChanged += sourceLanguage_SelectionChanged;
+            btnSwap = CreateButton(btnSwap_Click, "_loc_main_swap");
             selectTargetLanguage = new LanguageSelectControlNew();
-            btnTranslate = CreateButton(btnTranslate_Click);
-            btnSupport = CreateButton(btnSupport_Click);
-            btnPurchases = CreateButton(btnPurchases_Click);
-            btnActivate = CreateButton(btnActivate_Click);
-            btnSettings = CreateButton(btnSettings_Click);
-            btnLogin = CreateButton(btnLogin_Click);
+            selectTargetLanguage.SelectionChanged += targetLanguage_SelectionChanged;
+            btnTranslate = CreateButton(btnTranslate_Click, "_loc_main_translate");
+            btnSupport = CreateButton(btnSupport_Click, "_loc_main_support");
+            btnPurchases = CreateButton(btnPurchases_Click, "_loc_menu_purchase");
+            btnActivate = CreateButton(btnActivate_Click, "_loc_purchase_activate_programm");
+            btnSettings = CreateButton(btnSettings_Click, "_loc_menu_settings");
+            btnLogin = CreateButton(btnLogin_Click, "_loc_main_sign_in");
             toolsGrid = FillGrid(new Grid(), Orientation.Horizontal,
                 btnAgent, btnNew, btnOpen, btnSave, btnPrint, selectSourceLanguage, btnSwap, selectTargetLanguage,
                 btnTranslate, btnSupport, btnPurchases, btnActivate, btnSettings, btnLogin);
@@ -360,12 +365,36 @@ namespace Evnelor.Translator.WPF
             fontSizeControl = new FontSizeControlNew();
             fontWeightControl = new FontWeightControlNew();
             fontStyleControl = new FontStyleControlNew();
-            foregroundColorControl = new ColorSelectControlNew();
-            backgroundColorControl = new ColorSelectControlNew();
+            foregroundColorControl = WithText(new ColorSelectControlNew(), "_loc_main_text_color");
+            backgroundColorControl = WithText(new ColorSelectControlNew(), "_loc_main_background_color");
             textAlignControl = new TextAlignControlNew();
             viewStateControl = new TwoStateControlNew();
-            textZoomControl = new TwoButtonControlNew();
+            textZoomControl = new TwoButtonControlNew { LeftContent = "A+", RightContent = "A-" };
             dockStateControl = new DockStateControlNew();
+            fontFamilyControl.SelectionChanged += (s, e) => ApplyFormat(fontFamilyControl, TextElement.FontFamilyProperty,
+                fontFamilyControl.SelectedItem == null ? null : new FontFamily((string)fontFamilyControl.SelectedItem));
+            fontSizeControl.SelectionChanged += (s, e) => ApplyFormat(fontSizeControl, TextElement.FontSizeProperty, fontSizeControl.SelectedItem);
+            fontWeightControl.SelectionChanged += (s, e) => ApplyFormat(fontWeightControl, TextElement.FontWeightProperty, fontWeightControl.SelectedItem);
+            fontStyleControl.Click += (s, e) => ApplyFormat(fontStyleControl, TextElement.FontStyleProperty,
+                fontStyleControl.IsChecked == true ? FontStyles.Italic : FontStyles.Normal);
+            foregroundColorControl.Click += colorControl_Click;
+            backgroundColorControl.Click += colorControl_Click;
+            WithText(textAlignControl.rbLeft, "_loc_main_align_left");
+            WithText(textAlignControl.rbCenter, "_loc_main_align_center");
+            WithText(textAlignControl.rbRight, "_loc_main_align_right");
+            WithText(textAlignControl.rbJustify, "_loc_main_align_justify");
+            viewStateControl.SetResourceReference(TwoStateControlNew.LeftContentProperty, "_loc_main_vertical");
+            viewStateControl.SetResourceReference(TwoStateControlNew.RightContentProperty, "_loc_main_horizontal");
+            viewStateControl.LeftChecked += viewStateControl_VerticalChecked;
+            viewStateControl.RightChecked += viewStateControl_HorizontalChecked;
+            textZoomControl.LeftClick += textZoomControl_LeftClick;
+            textZoomControl.RightClick += textZoomControl_RightClick;
+            WithText(dockStateControl.leftButton, "_loc_main_panel_source");
+            WithText(dockStateControl.centerButton, "_loc_main_panel_target");
+            WithText(dockStateControl.rightButton, "_loc_main_panel_side");
+            dockStateControl.HeaderChecked += dockStateControl_HeaderChecked;
+            dockStateControl.FooterChecked += dockStateControl_FooterChecked;
+            dockStateControl.SidebarChecked += dockStateControl_SidebarChecked;
             textFormatGrid = FillGrid(new Grid(), Orientation.Horizontal,
                 fontFamilyControl, fontSizeControl, fontWeightControl, fontStyleControl, foregroundColorControl,
                 backgroundColorControl, textAlignControl, viewStateControl, textZoomControl, dockStateControl);
@@ -373,8 +402,8 @@ namespace Evnelor.Translator.WPF
             // Site address bar
             txtSite = new TextBox();
             txtSite.KeyDown += txtSite_KeyDown;
-            btnRefreshSite = CreateButton(btnRefreshSite_Click);
-            btnCloseSite = CreateButton(btnCloseSite_Click);
+            btnRefreshSite = CreateButton(btnRefreshSite_Click, "_loc_main_refresh");
+            btnCloseSite = CreateButton(btnCloseSite_Click, "_loc_close");
             siteGrid = FillGrid(new Grid(), Orientation.Horizontal, txtSite, btnRefreshSite, btnCloseSite);
             siteGrid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
 
@@ -386,27 +415,30 @@ namespace Evnelor.Translator.WPF
             rtbSource.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(rtbSource_ScrollChanged));
             rtbSource.SelectionChanged += rtbSource_SelectionChanged;
             rtbSource.TextChanged += rtbSource_TextChanged;
+            // Text set in code (a translation, a history item) reaches the box; typed text goes back
+            // through TextChanged.
+            rtbSource.SetBinding(RichTextBoxHelper.TextProperty, new Binding(nameof(SourceText)) { Source = this });
 
             separatorPartsOfSpeechSource = new Separator();
-            miHighlightPartsOfSpeechSource = new MenuItem();
+            miHighlightPartsOfSpeechSource = WithText(new MenuItem(), "_loc_main_highlight_pos");
             for (var i = 0; i < 8; i++)
-                miHighlightPartsOfSpeechSource.Items.Add(CreateMenuItem(miHighlightPartsOfSpeechSource_Click));
-            miHighlightPartsOfSpeechSource.Items.Add(CreateMenuItem(miClearPartsOfSpeechSource_Click));
+                miHighlightPartsOfSpeechSource.Items.Add(CreateMenuItem(miHighlightPartsOfSpeechSource_Click, "_loc_pos_" + PARTS_OF_SPEECH[i]));
+            miHighlightPartsOfSpeechSource.Items.Add(CreateMenuItem(miClearPartsOfSpeechSource_Click, "_loc_main_clear"));
             rtbSourceContextMenu = new ContextMenu();
             rtbSourceContextMenu.Items.Add(separatorPartsOfSpeechSource);
             rtbSourceContextMenu.Items.Add(miHighlightPartsOfSpeechSource);
             rtbSource.ContextMenu = rtbSourceContextMenu;
 
-            btnClearSource = CreateButton(btnClearSource_Click);
-            btnRecognizeSpeech = CreateButton(btnRecognize_Click);
-            btnPhoto = CreateButton(btnImage_Click);
-            btnDocument = CreateButton(btnFile_Click);
-            btnAudioFile = CreateButton(btnOpenAudio_Click);
-            btnOpenSite = CreateButton(LangLabelClick);
-            btnPaste = CreateButton(btnPaste_Click);
-            btnCopySourceText = CreateButton(btnCopyText_Click);
-            btnSpeakSource = CreateButton(btnSpeak_Click);
-            btnStopSpeakSource = CreateButton(btnStopSpeak_Click);
+            btnClearSource = CreateButton(btnClearSource_Click, "_loc_main_clear");
+            btnRecognizeSpeech = CreateButton(btnRecognize_Click, "_loc_main_dictate");
+            btnPhoto = CreateButton(btnImage_Click, "_loc_main_image");
+            btnDocument = CreateButton(btnFile_Click, "_loc_main_document");
+            btnAudioFile = CreateButton(btnOpenAudio_Click, "_loc_main_audio_file");
+            btnOpenSite = CreateButton(LangLabelClick, "_loc_main_website");
+            btnPaste = CreateButton(btnPaste_Click, "_loc_main_paste");
+            btnCopySourceText = CreateButton(btnCopyText_Click, "_loc_main_copy");
+            btnSpeakSource = CreateButton(btnSpeak_Click, "_loc_main_listen");
+            btnStopSpeakSource = CreateButton(btnStopSpeak_Click, "_loc_main_stop");
             var sourceButtons = FillGrid(new Grid(), Orientation.Horizontal,
                 btnClearSource, btnRecognizeSpeech, btnPhoto, btnDocument, btnAudioFile, btnOpenSite,
                 btnPaste, btnCopySourceText, btnSpeakSource, btnStopSpeakSource);
@@ -435,12 +467,13 @@ namespace Evnelor.Translator.WPF
             rtbTarget.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(rtbTarget_ScrollChanged));
             rtbTarget.SelectionChanged += txtTarget_SelectionChanged;
             rtbTarget.TextChanged += rtbTarget_TextChanged;
+            rtbTarget.SetBinding(RichTextBoxHelper.TextProperty, new Binding(nameof(TargetText)) { Source = this });
 
             separatorPartsOfSpeechTarget = new Separator();
-            miHighlightPartsOfSpeechTarget = new MenuItem();
+            miHighlightPartsOfSpeechTarget = WithText(new MenuItem(), "_loc_main_highlight_pos");
             for (var i = 0; i < 8; i++)
-                miHighlightPartsOfSpeechTarget.Items.Add(CreateMenuItem(miHighlightPartsOfSpeechTarget_Click));
-            miHighlightPartsOfSpeechTarget.Items.Add(CreateMenuItem(miClearPartsOfSpeechTarget_Click));
+                miHighlightPartsOfSpeechTarget.Items.Add(CreateMenuItem(miHighlightPartsOfSpeechTarget_Click, "_loc_pos_" + PARTS_OF_SPEECH[i]));
+            miHighlightPartsOfSpeechTarget.Items.Add(CreateMenuItem(miClearPartsOfSpeechTarget_Click, "_loc_main_clear"));
             rtbTargetContextMenu = new ContextMenu();
             rtbTargetContextMenu.Items.Add(separatorPartsOfSpeechTarget);
             rtbTargetContextMenu.Items.Add(miHighlightPartsOfSpeechTarget);
@@ -454,15 +487,21 @@ namespace Evnelor.Translator.WPF
             var suggestStyle = new Style(typeof(Run));
             suggestStyle.Setters.Add(new EventSetter(ContentElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(SuggestTranslation_MouseLeftButtonDown)));
             rtbSuggest.Resources.Add(typeof(Run), suggestStyle);
-            btnBookmark = CreateButton(btnBookmark_Click);
-            btnShare = CreateButton(btnShare_Click);
-            btnCopyTargetText = CreateButton(btnCopyText_Click);
-            btnSpeakTarget = CreateButton(btnSpeak_Click);
-            btnStopSpeakTarget = CreateButton(btnStopSpeak_Click);
-            translateResultGrid = FillGrid(new Grid(), Orientation.Horizontal,
-                engineImage, engineText, rtbSuggest, btnBookmark, btnShare, btnCopyTargetText, btnSpeakTarget, btnStopSpeakTarget);
+            var suggestRun = new Run();
+            suggestRun.SetResourceReference(Run.TextProperty, "_loc_suggest_title");
+            rtbSuggest.Inlines.Add(suggestRun);
+            btnBookmark = CreateButton(btnBookmark_Click, "_loc_main_bookmark");
+            btnShare = CreateButton(btnShare_Click, "_loc_main_share");
+            btnCopyTargetText = CreateButton(btnCopyText_Click, "_loc_main_copy");
+            btnSpeakTarget = CreateButton(btnSpeak_Click, "_loc_main_listen");
+            btnStopSpeakTarget = CreateButton(btnStopSpeak_Click, "_loc_main_stop");
+            // The engine and the suggest link show only after an online translation, the buttons
+            // always.
+            translateResultGrid = FillGrid(new Grid(), Orientation.Horizontal, engineImage, engineText, rtbSuggest);
+            var targetButtons = FillGrid(new Grid(), Orientation.Horizontal,
+                translateResultGrid, btnBookmark, btnShare, btnCopyTargetText, btnSpeakTarget, btnStopSpeakTarget);
 
-            targetTranslateTextGrid = FillGrid(new Grid(), Orientation.Vertical, rtbTarget, translateResultGrid);
+            targetTranslateTextGrid = FillGrid(new Grid(), Orientation.Vertical, rtbTarget, targetButtons);
             targetTranslateTextGrid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
 
             targetBrowser = new System.Windows.Forms.WebBrowser();
@@ -502,14 +541,14 @@ namespace Evnelor.Translator.WPF
             imgGrid.Children.Add(imgHighlightCopy);
             imgZoom = new ZoomBorder { Child = imgGrid };
 
-            btnCloseImage = CreateButton(btnCloseImage_Click);
-            btnReloadImage = CreateButton(btnReloadImage_Click);
+            btnCloseImage = CreateButton(btnCloseImage_Click, "_loc_close");
+            btnReloadImage = CreateButton(btnReloadImage_Click, "_loc_main_refresh");
             imageSlider = new Slider();
             imageSlider.ValueChanged += imageSlider_ValueChanged;
-            btnBookmarkImage = CreateButton(btnBookmarkImage_Click);
-            btnCopyImage = CreateButton(btnCopyImage_Click);
-            btnShareImage = CreateButton(btnShareImage_Click);
-            btnReturnImageText = CreateButton(btnReturnImageText_Click);
+            btnBookmarkImage = CreateButton(btnBookmarkImage_Click, "_loc_main_bookmark");
+            btnCopyImage = CreateButton(btnCopyImage_Click, "_loc_main_copy");
+            btnShareImage = CreateButton(btnShareImage_Click, "_loc_main_share");
+            btnReturnImageText = CreateButton(btnReturnImageText_Click, "_loc_main_show_text");
             var imageButtons = FillGrid(new Grid(), Orientation.Horizontal,
                 btnCloseImage, btnReloadImage, imageSlider, btnBookmarkImage, btnCopyImage, btnShareImage, btnReturnImageText);
 
@@ -531,12 +570,12 @@ namespace Evnelor.Translator.WPF
             historyListBox.PreviewMouseLeftButtonDown += historyListBox_MouseLeftButtonDown;
             historyListBox.SelectionChanged += historyListBox_SelectionChanged;
 
-            historyAddToBookmarks = CreateMenuItem(historyAddToBookmarks_Click);
-            historyRemoveFromBookmarks = CreateMenuItem(historyRemoveFromBookmarks_Click);
-            historyDeleteItem = CreateMenuItem(historyDeleteItem_Click);
+            historyAddToBookmarks = CreateMenuItem(historyAddToBookmarks_Click, "_loc_main_add_bookmark");
+            historyRemoveFromBookmarks = CreateMenuItem(historyRemoveFromBookmarks_Click, "_loc_main_remove_bookmark");
+            historyDeleteItem = CreateMenuItem(historyDeleteItem_Click, "_loc_main_delete");
             historySeparator = new Separator();
-            historyDeleteAllItems = CreateMenuItem(historyDeleteAllItems_Click);
-            historySyncBookmarks = CreateMenuItem(miSyncBookmarks_Click);
+            historyDeleteAllItems = CreateMenuItem(historyDeleteAllItems_Click, "_loc_main_delete_all");
+            historySyncBookmarks = CreateMenuItem(miSyncBookmarks_Click, "_loc_main_sync_bookmarks");
             historyMenu = new ContextMenu();
             historyMenu.Items.Add(historyAddToBookmarks);
             historyMenu.Items.Add(historyRemoveFromBookmarks);
@@ -547,7 +586,7 @@ namespace Evnelor.Translator.WPF
             historyListBox.ContextMenu = historyMenu;
 
             txtHistoryPrompt = new Border { ContextMenu = new ContextMenu() };
-            txtHistoryPrompt.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click));
+            txtHistoryPrompt.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click, "_loc_main_sync_bookmarks"));
             txtHistoryPrompt.ContextMenuOpening += txtHistoryPrompt_ContextMenuOpening;
 
             historyGrid = new Grid();
@@ -557,7 +596,7 @@ namespace Evnelor.Translator.WPF
 
             // Bookmarks
             bookmarksGrid = new Grid { ContextMenu = new ContextMenu() };
-            bookmarksGrid.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click));
+            bookmarksGrid.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click, "_loc_main_sync_bookmarks"));
 
             bookmarksListBox = new ListBox
             {
@@ -568,10 +607,10 @@ namespace Evnelor.Translator.WPF
             bookmarksListBox.PreviewMouseLeftButtonDown += historyListBox_MouseLeftButtonDown;
             bookmarksListBox.SelectionChanged += historyListBox_SelectionChanged;
 
-            bookmarksRemoveFromBookmarks = CreateMenuItem(bookmarksRemoveFromBookmarks_Click);
+            bookmarksRemoveFromBookmarks = CreateMenuItem(bookmarksRemoveFromBookmarks_Click, "_loc_main_remove_bookmark");
             bookmarksSeparator = new Separator();
-            bookmarksDeleteAllItems = CreateMenuItem(bookmarksDeleteAllItems_Click);
-            bookmarksSyncBookmarks = CreateMenuItem(miSyncBookmarks_Click);
+            bookmarksDeleteAllItems = CreateMenuItem(bookmarksDeleteAllItems_Click, "_loc_main_delete_all");
+            bookmarksSyncBookmarks = CreateMenuItem(miSyncBookmarks_Click, "_loc_main_sync_bookmarks");
             bookmarksMenu = new ContextMenu();
             bookmarksMenu.Items.Add(bookmarksRemoveFromBookmarks);
             bookmarksMenu.Items.Add(bookmarksSeparator);
@@ -580,18 +619,18 @@ namespace Evnelor.Translator.WPF
             bookmarksListBox.ContextMenu = bookmarksMenu;
 
             txtBookmarksPrompt = new Border { ContextMenu = new ContextMenu() };
-            txtBookmarksPrompt.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click));
+            txtBookmarksPrompt.ContextMenu.Items.Add(CreateMenuItem(miSyncBookmarks_Click, "_loc_main_sync_bookmarks"));
             txtBookmarksPrompt.ContextMenuOpening += txtHistoryPrompt_ContextMenuOpening;
 
             bookmarksGrid.Children.Add(bookmarksListBox);
             bookmarksGrid.Children.Add(txtBookmarksPrompt);
 
             // Storage panel
-            btnHistory = new ToggleButton();
+            btnHistory = WithText(new ToggleButton { IsChecked = true }, "_loc_main_history");
             btnHistory.Click += btnHistory_Click;
-            btnDictionary = new ToggleButton();
+            btnDictionary = WithText(new ToggleButton(), "_loc_main_dictionary");
             btnDictionary.Click += btnDictionary_Click;
-            btnBookmarks = new ToggleButton();
+            btnBookmarks = WithText(new ToggleButton(), "_loc_main_bookmarks");
             btnBookmarks.Click += btnBookmarks_Click;
             var storageButtons = FillGrid(new Grid(), Orientation.Horizontal, btnHistory, btnDictionary, btnBookmarks);
 
@@ -619,20 +658,37 @@ namespace Evnelor.Translator.WPF
             Grid.SetRowSpan(storageGrid, 2);
 
             Content = mainGrid;
+
+            // Start with the texts one above the other, alignment on the source box, history in the
+            // side panel, and no site, image or engine shown.
+            viewStateControl.rightRadioButton.IsChecked = true;
+            textAlignControl.CommandTarget = rtbSource;
+            siteGrid.Visibility = sourceBrowserGrid.Visibility = targetBrowserGrid.Visibility = imageGrid.Visibility = translateResultGrid.Visibility =
+                bookmarksGrid.Visibility = dictionaryControl.Visibility = Visibility.Collapsed;
         }
 
-        private static Button CreateButton(RoutedEventHandler click)
+        private static Button CreateButton(RoutedEventHandler click, string textKey)
         {
-            var button = new Button();
+            var button = WithText(new Button(), textKey);
             button.Click += click;
             return button;
         }
 
-        private static MenuItem CreateMenuItem(RoutedEventHandler click)
+        private static MenuItem CreateMenuItem(RoutedEventHandler click, string textKey)
         {
-            var menuItem = new MenuItem();
+            var menuItem = WithText(new MenuItem(), textKey);
             menuItem.Click += click;
             return menuItem;
+        }
+
+        /// <summary>
+        /// Shows the text of the resource key as the element's header (menu items) or content. It
+        /// follows a change of the interface language.
+        /// </summary>
+        private static T WithText<T>(T element, string textKey) where T : FrameworkElement
+        {
+            element.SetResourceReference(element is HeaderedItemsControl ? HeaderedItemsControl.HeaderProperty : ContentControl.ContentProperty, textKey);
+            return element;
         }
 
         /// <summary>
@@ -683,10 +739,18 @@ namespace Evnelor.Translator.WPF
 
             var favourite = new FrameworkElementFactory(typeof(Image));
             favourite.AddHandler(UIElement.MouseLeftButtonDownEvent, favouriteHandler);
+            favourite.SetBinding(Image.SourceProperty, new Binding(nameof(HistoryItem.IsFavourite)) { Converter = new FavouriteConverter(), ConverterParameter = "history" });
+            favourite.SetValue(WidthProperty, 16d);
             panel.AppendChild(favourite);
+
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding(nameof(HistoryItem.SourceTextTrimmed)));
+            panel.AppendChild(text);
 
             var delete = new FrameworkElementFactory(typeof(Image));
             delete.AddHandler(UIElement.MouseLeftButtonDownEvent, deleteHandler);
+            delete.SetValue(Image.SourceProperty, new BitmapImage(new Uri("pack://application:,,,/Translator.WPF;component/Resources/stop_small.png")));
+            delete.SetValue(WidthProperty, 16d);
             panel.AppendChild(delete);
 
             return new DataTemplate { VisualTree = panel };

@@ -12,13 +12,13 @@ namespace Evnelor.Translator.WPF
     public partial class MainWindowNew : WindowBase, IMainWindow
     {
         /// <summary>
-        /// Shows the upgrade prompt only when GetIsPaidVersion yields true. Any other result,
-        /// including null, returns true at once with no prompt.
+        /// Shows the upgrade prompt only when the program is not paid. A paid program returns true
+        /// at once with no prompt.
         /// </summary>
         private async Task<bool> CheckFullVersion2()
         {
             var isFullVersion = await _settingsService.GetIsPaidVersion();
-            if (isFullVersion == true)
+            if (!isFullVersion)
             {
                 _analyticsService?.RecordEvent("Main screen", "Need Purchase popup");
                 var msgRes4 = System.Windows.MessageBox.Show(this, $"{System.Windows.Application.Current.TryFindResource("upgradeConfirmation")}", $"{System.Windows.Application.Current.TryFindResource("msgConfirmationTitle")}", MessageBoxButton.OKCancel, MessageBoxImage.Question);
@@ -38,13 +38,13 @@ namespace Evnelor.Translator.WPF
             return true;
         }
         /// <summary>
-        /// Same check with no confirmation box. When the setting is true it opens the purchase flow
-        /// with needDemo set and returns false whatever that flow returns.
+        /// Same check with no confirmation box. When the program is not paid it opens the purchase
+        /// flow with needDemo set and returns false whatever that flow returns.
         /// </summary>
         private async Task<bool> CheckFullVersion()
         {            
             var isFullVersion = await _settingsService.GetIsPaidVersion();           
-            if (isFullVersion == true)
+            if (!isFullVersion)
             {
                 await TranslateHelper.PurchaseFullVersion1(linkClick: false, needDemo: true);
                 return false;
@@ -56,9 +56,9 @@ namespace Evnelor.Translator.WPF
         {
             _analyticsService?.RecordEvent("Main screen", "Click Web button", new Dictionary<string, object> { { "language_from", SourceLanguage?.Name }, { "language_to", TargetLanguage?.Name } });
             var isFullVersion = await _settingsService.GetIsPaidVersion();
-            // "!= true" treats null like false, so this branch runs. CheckFullVersion2 then reads
-            // the setting a second time.
-            if (isFullVersion != true)
+            // Only a paid program opens the site dialog. CheckFullVersion2 then reads the setting a
+            // second time.
+            if (isFullVersion)
             {
                 try
                 {
@@ -149,7 +149,13 @@ namespace Evnelor.Translator.WPF
                                 }
                             }
 
-                            his.FavouriteId = fav.Id;
+                            // The favourite id is stored with the item, so removing it later
+                            // deletes the right favourite.
+                            if (his.FavouriteId != fav.Id)
+                            {
+                                his.FavouriteId = fav.Id;
+                                _storageService.UpdateHistoryItem(his);
+                            }
                         }
                     }
                 }

@@ -5,6 +5,7 @@ using System.Speech.Synthesis;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -68,17 +69,18 @@ namespace Evnelor.Translator.WPF
         }
 
         /// <summary>
-        /// The box with the selection is the one printed, and the format bar shows its format.
+        /// The box with the selection is the one printed and formatted, and the format bar shows
+        /// its format.
         /// </summary>
         private void rtbSource_SelectionChanged(object sender, RoutedEventArgs e)
         {
-            _lastFocusedTextBox = rtbSource;
+            textAlignControl.CommandTarget = _lastFocusedTextBox = rtbSource;
             SetTextToolbar(rtbSource);
         }
 
         private void txtTarget_SelectionChanged(object sender, RoutedEventArgs e)
         {
-            _lastFocusedTextBox = rtbTarget;
+            textAlignControl.CommandTarget = _lastFocusedTextBox = rtbTarget;
             SetTextToolbar(rtbTarget);
         }
 
@@ -161,6 +163,40 @@ namespace Evnelor.Translator.WPF
             if (SpeakHelper.Instance.State == SynthesizerState.Speaking)
                 SpeakHelper.Instance.SpeakAsyncCancelAll();
             _analyticsService?.RecordEvent("Main screen", "Click Stop Pronunciation");
+        }
+
+        #endregion
+
+        #region Format bar
+
+        /// <summary>
+        /// A choice in the format bar formats the selection of the box last used, or the word at
+        /// its caret. SetTextToolbar also sets the pickers when the selection moves; that formats
+        /// nothing, because the focus is not in the picker then.
+        /// </summary>
+        private void ApplyFormat(Control control, DependencyProperty property, object value)
+        {
+            if (value == null || control is Selector && !control.IsKeyboardFocusWithin)
+                return;
+
+            var richTextBox = _lastFocusedTextBox ?? rtbSource;
+            GetTextRangeForFormatting(richTextBox).ApplyPropertyValue(property, value);
+            richTextBox.Focus();
+        }
+
+        /// <summary>
+        /// The colour buttons ask for a colour for the text or for its background.
+        /// </summary>
+        private void colorControl_Click(object sender, RoutedEventArgs e)
+        {
+            using (var dialog = new System.Windows.Forms.ColorDialog())
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    var color = Color.FromArgb(dialog.Color.A, dialog.Color.R, dialog.Color.G, dialog.Color.B);
+                    ApplyFormat((Control)sender, sender == foregroundColorControl ? TextElement.ForegroundProperty : TextElement.BackgroundProperty, new SolidColorBrush(color));
+                }
+            }
         }
 
         #endregion

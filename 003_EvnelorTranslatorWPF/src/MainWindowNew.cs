@@ -102,7 +102,7 @@ namespace Evnelor.Translator.WPF
                 await this._analyticsService.UpdateIdentity();
                 this._analyticsService?.RecordEvent("Main screen", null, new System.Collections.Generic.Dictionary<string, object>
                 {
-                    { "payment_state:", isPaid ? "paid" : "trial" },
+                    { "payment_state", isPaid ? "paid" : "trial" },
                     { "is_authorized", isAuthorized ? "true" : "false" }
                 });
 

@@ -107,7 +107,7 @@ namespace Evnelor.Translator.WPF
             DataContext = this;
             InitializeComponent();
 
-            Loaded += MainWindow_Loaded;
+            Loaded += MainWindowNew_Loaded;
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
 
             // handledEventsToo makes these handlers run even after the rich text box has marked
@@ -210,6 +210,7 @@ namespace Evnelor.Translator.WPF
                         {
                             case ".bmp":
                             case ".jpg":
+                            case ".png":
                                 _currentImageFileName = fileName;
                                 OpenImage(fileName);
                                 break;

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Input;
 
 namespace Evnelor.Translator.WPF
 {
@@ -24,6 +25,13 @@ namespace Evnelor.Translator.WPF
                     var dv = new DocumentViewer();
                     dv.Document = source;
                     mainGrid.Children.Add(dv);
+                    // Once the viewer has printed, closing the window gives DialogResult true, so
+                    // the caller can tell a print from a cancel.
+                    dv.AddHandler(CommandManager.ExecutedEvent, new ExecutedRoutedEventHandler((s, e) =>
+                    {
+                        if (e.Command == ApplicationCommands.Print)
+                            Closing += (o, a) => DialogResult = true;
+                    }), true);
                 }
                 catch (System.Exception e)
                 {

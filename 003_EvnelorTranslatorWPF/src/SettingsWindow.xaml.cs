@@ -103,21 +103,20 @@ namespace Evnelor.Translator.WPF
                     _instance.Width = mainWindow.Width;
                 }
 
-                if (_instance.Height > mainWindow.Width)
+                if (_instance.Height > mainWindow.Height)
                 {
-                    _instance.Height = mainWindow.Width;
+                    _instance.Height = mainWindow.Height;
                 }
+
+                // Centering uses the fixed 560x700 size from the XAML rather than the window's
+                // current size. For example, with the main window at Left 100 and Width 1200,
+                // Left = 100 + 600 - 280 = 420.
+                double finalWidth = 560;
+                double finalHeight = 700;
+
+                _instance.Left = mainWindow.Left + mainWindow.Width / 2 - finalWidth / 2;
+                _instance.Top = mainWindow.Top + mainWindow.Height / 2 - finalHeight / 2;
             }
-
-            // Centering uses the fixed 560x700 size from the XAML rather than the window's current
-            // size. For example, with the main window at Left 100 and Width 1200, Left = 100 + 600
-            // - 280 = 420.
-            double finalWidth = 560;
-            double finalHeight = 700;
-
-            _instance.Left = mainWindow.Left + mainWindow.Width / 2 - finalWidth / 2;
-            _instance.Top = mainWindow.Top + mainWindow.Height / 2 - finalHeight / 2;
-
 
             // The enum value is used directly as a tab index. The order of SettingsTabs must
             // therefore match the TabItem order: General, Offline, Account, App Info.
@@ -142,10 +141,10 @@ namespace Evnelor.Translator.WPF
 
         private static SettingsWindow _instance;
         /// <summary>
-        /// A window created here has no owner and no hide handler. ShowSettingsWindow attaches
-        /// those only to an instance it creates itself.
+        /// Null until ShowSettingsWindow has created the window, which attaches its owner and hide
+        /// handler only to an instance it creates itself.
         /// </summary>
-        public static SettingsWindow Instance => _instance ?? (_instance = new SettingsWindow());
+        public static SettingsWindow Instance => _instance;
         private readonly IUpdatesManager _updatesManager = UpdatesManager.Instance;
 
         private readonly AccountModel _accountModel = new AccountModel();
@@ -488,7 +487,7 @@ namespace Evnelor.Translator.WPF
             // This runs only when the box is unchecked, so the click would turn the feature on.
             if (!(cbTranslateSelectedText.IsChecked.HasValue && cbTranslateSelectedText.IsChecked.Value))
             {
-                if (await _settingsService.GetIsPaidVersion())
+                if (!await _settingsService.GetIsPaidVersion())
                 {
                     if (Application.Current.MainWindow is MainWindowNew mainWindow)
                     {
@@ -922,8 +921,8 @@ namespace Evnelor.Translator.WPF
             return Task.Run(async () =>
             {
                 var activationInfo = await _settingsService.GetActivationInfo();
-                // Only IsActivated == true enables the banner. A null or false value disables it.
-                downloadLangControl.IsDownloadBannerEnabled = activationInfo.IsActivated == true;
+                // The upgrade banner is for unpaid users: a null or false IsActivated shows it.
+                downloadLangControl.IsDownloadBannerEnabled = activationInfo.IsActivated != true;
             });
         }
 
@@ -957,7 +956,7 @@ namespace Evnelor.Translator.WPF
             bool success = false;
             try
             {
-                grid_EmailValidCreate.Visibility = tb_email_signin.IsValid() ? Visibility.Collapsed : Visibility.Visible;
+                grid_EmailValidCreate.Visibility = tb_email_create.IsValid() ? Visibility.Collapsed : Visibility.Visible;
 
                 if (gridAccountCreate.IsValid() && _accountModel != null)
                 {

@@ -43,7 +43,8 @@ namespace Evnelor.Translator.WPF
 
         /// <summary>
         /// Walks this type's public properties through the indexer and returns the first non-empty
-        /// message, otherwise an empty string.
+        /// message, otherwise an empty string. Error itself and the indexer are skipped: reading
+        /// them here would recurse or need an index.
         /// </summary>
         public string Error
         {
@@ -55,6 +56,9 @@ namespace Evnelor.Translator.WPF
 
                 foreach (PropertyInfo property in propertyInfo)
                 {
+                    if (property.Name == nameof(Error) || property.GetIndexParameters().Length > 0)
+                        continue;
+
                     var result = this[property.Name];
 
                     if (!string.IsNullOrWhiteSpace(result))

@@ -222,7 +222,7 @@ namespace Evnelor.Translator.WPF
             // The main window is brought forward and the settings window closed before the
             // purchase starts.
             mainWindow_Click(sender, e);
-            SettingsWindow.Instance.Close();
+            SettingsWindow.Instance?.Close();
             await TranslateHelper.PurchaseFullVersion1(false, true);
         }
 
