@@ -197,6 +197,23 @@ namespace Evnelor.Translator.Services
         }
 
         /// <summary>
+        /// Unlike DownloadFile, raises DownloadProgressChanged while the file arrives.
+        /// </summary>
+        public async System.Threading.Tasks.Task DownloadFileTaskAsync(string address, string reqId, string fileName)
+        {
+            try
+            {
+                GSP.Get<IAnalyticsService>()?.RecordRequest(address, reqId, $"[{fileName}]");
+                await base.DownloadFileTaskAsync(address, fileName);
+                GSP.Get<IAnalyticsService>()?.RecordResponse(address, reqId, $"[{fileName}]");
+            }
+            catch (WebException exception)
+            {
+                throw LogAndCreateTranslateWebException(address, reqId, exception);
+            }
+        }
+
+        /// <summary>
         /// WebClient exposes no timeout of its own, so Timeout is copied onto every request it
         /// creates.
         /// </summary>

@@ -646,7 +646,7 @@ namespace Evnelor.Translator.Services
                 using (var downloadClient = new CustomWebClient())
                 {
                     downloadClient.DownloadProgressChanged += (o, e) => OnDownloadProgressChanged(progressCallback, e);
-                    downloadClient.DownloadFile(url, reqId, savePath);
+                    await downloadClient.DownloadFileTaskAsync(url, reqId, savePath);
                 }
 
                 // (null, null) tells the caller that progress has ended.
@@ -1741,8 +1741,9 @@ namespace Evnelor.Translator.Services
                     using (var webClient = new CustomWebClient())
                     {
                         webClient.Headers.Set("Authorization", "bearer " + response?.Data?.BearerToken);
-                        var requestString = $"{USER_URL}?platform={PLATFORM_NAME}&uuid={AppUuid}&reqId={CryptoHelper.GenerateKey()}";
-                        var responseText = await webClient.DownloadStringTaskAsync(requestString);
+                        var key = CryptoHelper.GenerateKey();
+                        var requestString = $"{USER_URL}?platform={PLATFORM_NAME}&uuid={AppUuid}&reqId={key}";
+                        var responseText = await webClient.DownloadStringTaskAsync(requestString, key);
                         if (!string.IsNullOrWhiteSpace(responseText))
                         {
                             var userResponse = _serializer.Deserialize<UserResponse>(responseText);
@@ -1826,8 +1827,9 @@ namespace Evnelor.Translator.Services
                     {
                         webClient.Encoding = Encoding.UTF8;
                         webClient.Headers.Set("Authorization", "bearer " + loginToken);
-                        var requestString = $"{USER_URL}?platform={PLATFORM_NAME}&uuid={uuid}&reqId={CryptoHelper.GenerateKey()}";
-                        var responseText = await webClient.DownloadStringTaskAsync(requestString);
+                        var key = CryptoHelper.GenerateKey();
+                        var requestString = $"{USER_URL}?platform={PLATFORM_NAME}&uuid={uuid}&reqId={key}";
+                        var responseText = await webClient.DownloadStringTaskAsync(requestString, key);
                         if (!string.IsNullOrWhiteSpace(responseText))
                         {
                             response = _serializer.Deserialize<UserResponse>(responseText);

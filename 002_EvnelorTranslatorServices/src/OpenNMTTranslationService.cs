@@ -360,7 +360,7 @@ namespace Evnelor.Translator.Services
                 {
                     var models = string.Join(" ", _languagePairs.Select(x => x.ToString()));
                     Logger.Log.Warn($"{nameof(OpenNMTTranslationService)}.{nameof(Translate)} - Cannot find language pair [{sourceLanguageCode}] [{targetLanguageCode} {models}]");
-                    throw new TranslateException("model files for these languages are not specified", null, TranslateError.UnknownError);
+                    throw new TranslateException("model files for these languages are not specified", null, TranslateError.DownloadLanguageFile);
                 }
             }
             catch (Exception ex)
@@ -544,6 +544,8 @@ namespace Evnelor.Translator.Services
                 var error = new StringBuilder(1000, Int32.MaxValue);
                 var res = closeCylania(1, error);
                 res = closeCylania(2, error);
+                res = TranslateWrapper.closeCylania(1, error);
+                res = TranslateWrapper.closeCylania(2, error);
             }
             catch (Exception ex)
             {
@@ -580,10 +582,10 @@ namespace Evnelor.Translator.Services
                                     // them. Slot 2 is closed only if that pair had a linked one.
                                     if (_currentPair!=null)
                                     {
-                                        res = TranslateWrapper.closeCylania(1, error);
+                                        res = _currentPair.IsLangPack2Used ? TranslateWrapper.closeCylania(1, error) : closeCylania(1, error);
                                         if (_currentPair.LinkedPair != null)
                                         {
-                                            res = TranslateWrapper.closeCylania(2, error);
+                                            res = _currentPair.LinkedPair.IsLangPack2Used ? TranslateWrapper.closeCylania(2, error) : closeCylania(2, error);
                                         }
                                     }
 
@@ -592,7 +594,7 @@ namespace Evnelor.Translator.Services
                                     res = TranslateWrapper.initCylania(pair.ExportModelDir, pair.FromSpmModel, pair.ToSpmModel, 1, error);
                                     if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                     {
-                                        res = TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error);
+                                        res = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
                                         System.Console.WriteLine($"{DateTime.Now} init 2 code {res} error {error}");
                                     }
 
@@ -620,10 +622,10 @@ namespace Evnelor.Translator.Services
                                     var error = new StringBuilder(1000, Int32.MaxValue);
                                     if (_currentPair != null)
                                     {
-                                        res = closeCylania(1, error);
+                                        res = _currentPair.IsLangPack2Used ? TranslateWrapper.closeCylania(1, error) : closeCylania(1, error);
                                         if (_currentPair.LinkedPair != null)
                                         {
-                                            res = closeCylania(2, error);
+                                            res = _currentPair.LinkedPair.IsLangPack2Used ? TranslateWrapper.closeCylania(2, error) : closeCylania(2, error);
                                         }
                                     }
 
@@ -631,7 +633,7 @@ namespace Evnelor.Translator.Services
                                     res = initCylania(pair.ModelPath, pair.PtTablePath, BEAM_SEARCH, 1, error, 1);
                                     if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                     {
-                                        res = initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
+                                        res = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
                                         System.Console.WriteLine($"{DateTime.Now} init 2 code {res} error {error}");
                                     }
 
@@ -652,7 +654,7 @@ namespace Evnelor.Translator.Services
                     else
                     {
                         Logger.Log.Warn($"{nameof(OpenNMTTranslationService)}.{nameof(SetCurrentPair)} - Cannot find model files for language pair [{pair}]");
-                        throw new TranslateException("language model files not found", null, TranslateError.UnknownError);
+                        throw new TranslateException("language model files not found", null, TranslateError.DownloadLanguageFile);
                     }
                 }
             }
@@ -687,7 +689,7 @@ namespace Evnelor.Translator.Services
                         // Older layout: a file ending in "de.desktop.t7" or "de.desktop.pt"
                         // belongs to en→de, and one ending in "en.desktop.*" belongs to de→en.
                         // Paths that are not found stay null.
-                        var files = Directory.EnumerateFiles(item.LocalPath.Replace("/", "\\"));
+                        var files = Directory.EnumerateFiles(item.LocalPath.Replace('/', Path.DirectorySeparatorChar));
                         foreach (var file in files)
                         {
                             if (file.EndsWith($"{target}.desktop.t7"))

@@ -81,7 +81,7 @@ namespace Evnelor.Translator.Services
         {
             RefreshExtraProperties();
             // An object like new { from = "en", to = "de" } becomes the name "from: en, to: de".
-            var propvalues = ToDictionary(paramsDynamic);
+            var propvalues = ToDictionary(paramsDynamic) ?? new Dictionary<string, object>();
             var paramsList = new List<string>(propvalues.Count);
             foreach (var prop in propvalues)
             {
@@ -520,7 +520,8 @@ namespace Evnelor.Translator.Services
             Version version = null;
             if (version == null)
             {
-                Assembly currentAssem = Assembly.GetEntryAssembly();
+                // No entry assembly when a native host starts the process (e.g. a test runner).
+                Assembly currentAssem = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
                 version = currentAssem.GetName().Version;
             }
 

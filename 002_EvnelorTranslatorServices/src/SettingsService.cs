@@ -286,11 +286,13 @@ namespace Evnelor.Translator.Services
 
         private void RecordChangedDiskInfoEvent(string oldDiskInfo, string systemDiskInfo, string uuid)
         {
-            GSP.Get<IAnalyticsService>()?.RecordEvent("Technical Info", "Can't get ExpirationDate", new Dictionary<string, object> {
+            // Sent from the thread pool: a first analytics call may build AnalyticsInfo, which holds
+            // its lock while it asks this service for the expiration date, so waiting here deadlocks.
+            Task.Run(() => GSP.Get<IAnalyticsService>()?.RecordEvent("Technical Info", "Can't get ExpirationDate", new Dictionary<string, object> {
                 { "old_disk_info", oldDiskInfo},
                 { "disk_info", systemDiskInfo},
                 { "uuid", uuid}
-            });
+            }));
         }
 
         public void SetIsPaidVersion(bool value)

@@ -85,6 +85,8 @@ namespace Evnelor.Translator.Services
                 }
             }
 
+            // Mono's socket reports a cancel during a receive as the server closing.
+            cancellationToken.ThrowIfCancellationRequested();
             analytics?.RecordErrorWebsocketResponse("closed without a final response", reqId);
             return Result<string>.Failure("The document translation ended without a result");
         }

@@ -101,7 +101,11 @@ public static class Accounts
             Received.Record("serialCheck", new { serialKey = f["serialKey"].ToString(), userId = f["userId"].ToString(), uuid = f["uuid"].ToString() });
             return Answer(null, "SERIAL__NOT_VALID", "The licence server knows no such serial key");
         });
-        app.MapPost("/v2/api/purchases/verifyWindowsReceipt", () => Results.Text(""));
+        app.MapPost("/v2/api/purchases/verifyWindowsReceipt", async (HttpRequest r) =>
+        {
+            Received.Record("store", Api.Fields(await Api.Form(r)));
+            return Results.Text("");
+        });
 
         app.MapPost("/v2/api/user/favorite", async (HttpRequest r) =>
         {

@@ -141,7 +141,11 @@ app.MapPost("/v2/api/v3/parseImage", async (HttpRequest r) =>
     var name = $"images/{Guid.NewGuid():N}.svg";
     Directory.CreateDirectory(Path.Combine(staticDir, "images"));
     await File.WriteAllTextAsync(Path.Combine(staticDir, name), doc.ToString());
-    return Results.Json(new { err = (string)null, result = name, from = Texts.Reply(from, f["to"]), sourceData = page.Lines.Select(l => l.Text), translatedText = translated });
+    return Results.Json(new
+    {
+        err = (string)null, result = name, from = Texts.Reply(from, f["to"]), sourceData = page.Lines.Select(l => l.Text), translatedText = translated,
+        sourceText = string.Join("\n", page.Lines.Select(l => l.Text)), resultText = string.Join("\n", translated)
+    });
 });
 
 app.MapPost("/v2/api/v3/speechToText", async (HttpRequest r) =>
@@ -174,7 +178,11 @@ app.MapPost("/v2/api/v3/feedBackDictionary", async (HttpRequest r) =>
     return Ok("ok");
 });
 
-app.MapPost("/v2/api/v3/getWindowsOneStoreToken", () => Results.Json(new { err = "The store stand-in sells nothing", result = "" }));
+app.MapPost("/v2/api/v3/getWindowsOneStoreToken", async (HttpRequest r) =>
+{
+    Received.Record("store", Api.Fields(await Api.Form(r)));
+    return Results.Json(new { err = "The store stand-in sells nothing", result = "" });
+});
 
 // Only pages on this machine (127.0.0.1 or localhost) are fetched.
 app.MapPost("/translateWebpageAPI", async (HttpRequest r) =>

@@ -32,7 +32,8 @@ namespace Piwik.Tracker
 
         private readonly int _siteId;
         private readonly string _apiUrl;
-        // Slot number -> [name, value], sent as the visit's custom variables (_cvar).
+        // Slot number -> [name, value], sent as the visit's custom variables (_cvar). Locked: the callers set
+        // slots on their own thread while sends run on others.
         private readonly Dictionary<string, string[]> _customVariables = new Dictionary<string, string[]>();
         private string _visitorId = Guid.NewGuid().ToString("N").Substring(0, 16);
         private string _url;
@@ -72,7 +73,8 @@ namespace Piwik.Tracker
 
         public void SetCustomVariable(int id, string name, string value, Scopes scope = Scopes.Visit)
         {
-            _customVariables[id.ToString()] = new[] { name, value };
+            lock (_customVariables)
+                _customVariables[id.ToString()] = new[] { name, value };
         }
 
         public TrackingResponse DoTrackPageView(string documentTitle) => Send("action_name", documentTitle);
@@ -88,12 +90,15 @@ namespace Piwik.Tracker
         /// </summary>
         private TrackingResponse Send(params string[] pairs)
         {
+            string cvar;
+            lock (_customVariables)
+                cvar = _customVariables.Count > 0 ? new JavaScriptSerializer().Serialize(_customVariables) : null;
             var values = new List<string>
             {
                 "idsite", _siteId.ToString(), "rec", "1", "apiv", "1", "r", Random.Next(100000, 1000000).ToString(),
                 "uid", _userId, "_idvc", VisitCount.ToString(), "_idts", CreateTs.ToString(),
                 "new_visit", _forceNewVisit ? "1" : null,
-                "_cvar", _customVariables.Count > 0 ? new JavaScriptSerializer().Serialize(_customVariables) : null,
+                "_cvar", cvar,
                 "_id", _visitorId, "url", _url
             };
             values.AddRange(pairs);

@@ -12,7 +12,7 @@ namespace Evnelor.Translator.Common
         /// <summary>
         /// The translated text, or object[] of rows from TranslateArray.
         /// </summary>
-        public object Result { get; set; }
+        public object Result { get => _result; set => _result = AsArray(value); }
         public object Source { get; set; }
         public string From { get; set; }
         public string To { get; set; }
@@ -20,7 +20,7 @@ namespace Evnelor.Translator.Common
         public string Translator { get; set; }
         public string TranslatorLink { get; set; }
         public int CacheUse { get; set; }
-        public object TargetTransliteration { get; set; }
+        public object TargetTransliteration { get => _targetTransliteration; set => _targetTransliteration = AsArray(value); }
         public bool IsOffline { get; set; }
 
         public object[] TranslatedArray => Result as object[];
@@ -33,6 +33,14 @@ namespace Evnelor.Translator.Common
         public string Transliteration => Join(TargetTransliteration);
 
         private static string Join(object value) => value is object[] arr ? string.Join(" ", arr) : value?.ToString();
+
+        private object _result, _targetTransliteration;
+
+        /// <summary>
+        /// Mono's JavaScriptSerializer reads a JSON array into an ArrayList, .NET Framework's into the
+        /// object[] the callers expect.
+        /// </summary>
+        private static object AsArray(object value) => value is System.Collections.ArrayList list ? list.ToArray() : value;
     }
 
     public class TranslatedImage

@@ -73,17 +73,16 @@ namespace Evnelor.Translator.Services.Misc
         {
             get
             {
-                // The lock keeps concurrent first callers from building two instances. The
-                // constructor runs inside it, so its blocking settings calls also hold up other
-                // callers.
-                lock (padlock)
-                {
-                    return instance ?? (instance = new AnalyticsInfo());
-                }
+                // Built outside any lock: the settings calls can reach the server, and its errors
+                // go through the aggregator, which may wait for Amplitude being created on another
+                // thread that itself waits here. Concurrent first callers may each build one; the
+                // first one stored is kept.
+                if (instance == null)
+                    System.Threading.Interlocked.CompareExchange(ref instance, new AnalyticsInfo(), null);
+                return instance;
             }
         }
         private static AnalyticsInfo instance = null;
-        private static readonly object padlock = new object();
         #endregion
 
         #region Settings group
