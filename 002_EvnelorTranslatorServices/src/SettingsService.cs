@@ -286,8 +286,8 @@ namespace Evnelor.Translator.Services
 
         private void RecordChangedDiskInfoEvent(string oldDiskInfo, string systemDiskInfo, string uuid)
         {
-            // Sent from the thread pool: a first analytics call may build AnalyticsInfo, which holds
-            // its lock while it asks this service for the expiration date, so waiting here deadlocks.
+            // Sent from the thread pool: this runs inside AnalyticsInfo's first build, which may
+            // happen while the aggregator is still creating its services, so waiting here can deadlock.
             Task.Run(() => GSP.Get<IAnalyticsService>()?.RecordEvent("Technical Info", "Can't get ExpirationDate", new Dictionary<string, object> {
                 { "old_disk_info", oldDiskInfo},
                 { "disk_info", systemDiskInfo},
