@@ -91,13 +91,17 @@ namespace Evnelor.Translator.Tests
         public async Task TranslateDocumentReportsItsStagesAndGivesTheTranslatedFile()
         {
             var path = TempFile(".txt", "Hello world\nGood night");
-            var stages = new List<string>();
+            var stages = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
-            var result = await Online.TranslateDocument(path, "en", "de", 0, (stage, percent) => stages.Add(stage), CancellationToken.None);
+            var result = await Online.TranslateDocument(path, "en", "de", 0, (stage, percent) => stages.Enqueue(stage), CancellationToken.None);
 
             Assert.True(result.IsSuccessful, result.ErrorMessage);
             Assert.Equal("Hallo Welt\nGut Nacht", File.ReadAllText(result.Value));
-            Assert.Equal(new[] { "converting", "translating", "downloading", null }, stages.Distinct());
+            // Download progress is posted to the thread pool here (the program's UI thread keeps it
+            // in order), so it may arrive after the end (null) is reported.
+            SpinWait.SpinUntil(() => stages.Contains("downloading"), 5000);
+            Assert.Equal(new[] { "converting", "translating" }, stages.Distinct().Take(2));
+            Assert.Equal(new[] { "converting", "translating", "downloading", null }.OrderBy(x => x), stages.Distinct().OrderBy(x => x));
             File.Delete(path);
             File.Delete(result.Value);
         }
