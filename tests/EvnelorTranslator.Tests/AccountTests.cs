@@ -34,7 +34,6 @@ namespace Evnelor.Translator.Tests
             return email;
         }
 
-        private static string ReceivedBy(string kind) => new WebClient().DownloadString($"{ServiceFixture.ServerUrl}/stand-in/received/{kind}");
 
         private static FieldInfo Field<T>(string name) => typeof(T).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
@@ -89,7 +88,7 @@ namespace Evnelor.Translator.Tests
             Assert.Equal(email, (await Accounts.GetUserInfo()).Data.Email);
 
             Assert.NotNull(await Accounts.RecoverPassword(email));
-            Assert.Contains($"\"email\":\"{email}\"", ReceivedBy("passwordForgot"));
+            Assert.Contains($"\"email\":\"{email}\"", ServiceFixture.Received("passwordForgot"));
         }
 
         [Fact]
@@ -145,7 +144,7 @@ namespace Evnelor.Translator.Tests
             var response = await Accounts.ActivateSerialKey(key);
 
             Assert.NotEqual(ActivationStatus.Valid, response?.Data?.ActivationStatus);
-            Assert.Contains($"\"serialKey\":\"{key}\",\"userId\":\"{Settings.GetUserInfo().Id}\"", ReceivedBy("serialCheck"));
+            Assert.Contains($"\"serialKey\":\"{key}\",\"userId\":\"{Settings.GetUserInfo().Id}\"", ServiceFixture.Received("serialCheck"));
             Assert.False(File.Exists(ActivationFile));
             Assert.False(await Settings.GetIsPaidVersion());
             Assert.NotEqual(true, (await Settings.GetActivationInfo()).IsActivated);
@@ -160,7 +159,7 @@ namespace Evnelor.Translator.Tests
 
             Assert.Equal(string.Empty, await store.GetWindowsOneStoreToken());
             Assert.Equal(string.Empty, await store.VerifyWindowsReceipt(receipt));
-            var received = ReceivedBy("store");
+            var received = ServiceFixture.Received("store");
             Assert.Contains("\"tokenType\":\"purchase\"", received);
             Assert.Contains($"\"b2bToken\":\"{receipt}\"", received);
             Assert.False(await Settings.GetIsPaidVersion());

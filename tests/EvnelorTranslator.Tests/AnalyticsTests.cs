@@ -48,11 +48,8 @@ namespace Evnelor.Translator.Tests
             Record found = null;
             Until(() =>
             {
-                using (var client = new WebClient { Encoding = Encoding.UTF8 })
-                {
-                    var records = (object[])Json.DeserializeObject(client.DownloadString($"{ServiceFixture.ServerUrl}/stand-in/received/{kind}"));
-                    return (found = records.Cast<Record>().LastOrDefault(match)) != null;
-                }
+                var records = (object[])Json.DeserializeObject(ServiceFixture.Received(kind));
+                return (found = records.Cast<Record>().LastOrDefault(match)) != null;
             });
             return found;
         }

@@ -22,9 +22,6 @@ namespace Evnelor.Translator.Tests
 
         private static IActivationService Activation => GSP.Get<IActivationService>();
 
-        internal static string Received(string kind) =>
-            new WebClient { Encoding = Encoding.UTF8 }.DownloadString($"{ServiceFixture.ServerUrl}/stand-in/received/{kind}");
-
         [Fact]
         public void TranslateGivesTheGlossaryTranslationAndLeavesUnknownWords()
         {
@@ -128,7 +125,7 @@ namespace Evnelor.Translator.Tests
             var source = "suggested " + Guid.NewGuid().ToString("N");
 
             Assert.True(Online.SuggestTranslation("auto-detection", "de", source, "vorgeschlagen", "besser", "Stand-in glossary"));
-            Assert.Contains($"\"source\":\"{source}\",\"translatedText\":\"vorgeschlagen\",\"target\":\"besser\"", Received("feedback"));
+            Assert.Contains($"\"source\":\"{source}\",\"translatedText\":\"vorgeschlagen\",\"target\":\"besser\"", ServiceFixture.Received("feedback"));
         }
 
         [Fact]
@@ -145,8 +142,8 @@ namespace Evnelor.Translator.Tests
                 Thread.Sleep(100);
             }
             Assert.Empty(storage.GetUnknownWords());
-            Assert.Contains($"{{\"to\":\"fr\",\"word\":\"{word}\"}}", Received("unknownWords"));
-            Assert.Single(Received("unknownWords").Split(new[] { word }, StringSplitOptions.None).Skip(1));
+            Assert.Contains($"{{\"to\":\"fr\",\"word\":\"{word}\"}}", ServiceFixture.Received("unknownWords"));
+            Assert.Single(ServiceFixture.Received("unknownWords").Split(new[] { word }, StringSplitOptions.None).Skip(1));
         }
 
         [Fact]

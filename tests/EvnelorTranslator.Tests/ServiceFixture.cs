@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -58,6 +60,17 @@ namespace Evnelor.Translator.Tests
                 {
                     Activator.CreateInstance(type);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The JSON of what the stand-in recorded of one kind (piwik, amplitude, unknownWords, ...).
+        /// </summary>
+        public static string Received(string kind)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                return client.DownloadString($"{ServerUrl}/stand-in/received/{kind}");
             }
         }
 
