@@ -76,13 +76,14 @@ namespace Evnelor.Translator.Services
         }
 
         /// <summary>
-        /// The languages of allLanguages whose codes were stored, most recent first. Stored codes
-        /// that allLanguages lacks are skipped.
+        /// Copies of the languages of allLanguages whose codes were stored, most recent first, so
+        /// the caller can tag them as recent and keep the originals in their own group. Stored
+        /// codes that allLanguages lacks are skipped.
         /// </summary>
         public List<Language> GetRecentLanguages(IEnumerable<Language> allLanguages)
         {
             lock (_sync)
-                return Data.RecentLanguages.Select(code => allLanguages.FirstOrDefault(l => l.Code == code)).Where(l => l != null).ToList();
+                return Data.RecentLanguages.Select(code => allLanguages.FirstOrDefault(l => l.Code == code)?.GetCopy()).Where(l => l != null).ToList();
         }
 
         /// <summary>

@@ -63,14 +63,19 @@ namespace Evnelor.Translator.Tests
         }
 
         [Fact]
-        public void RecentLanguagesComeFromThePassedListMostRecentFirst()
+        public void RecentLanguagesAreCopiesFromThePassedListMostRecentFirstAndStayTheSameOverRestarts()
         {
             Storage.UpdateRecentLanguages(new[] { new Language { Code = "fr_FR" }, new Language { Code = "xx_XX" }, new Language { Code = "de_DE" } });
-            var all = new[] { "de_DE", "en_GB", "fr_FR" }.Select(code => new Language { Code = code }).ToList();
+            var all = new[] { "de_DE", "en_GB", "fr_FR" }.Select(code => new Language { Code = code, GroupName = "all" }).ToList();
 
+            // As the main window starts: the recents are tagged and put ahead of all languages,
+            // then what stands in the recent group is stored again.
             var recent = new StorageService().GetRecentLanguages(all);
+            recent.ForEach(l => l.GroupName = "recent");
+            Storage.UpdateRecentLanguages(recent.Concat(all).Where(l => l.GroupName == "recent"));
 
-            Assert.Equal(new[] { all[2], all[0] }, recent);
+            Assert.Equal(new[] { "fr_FR", "de_DE" }, new StorageService().GetRecentLanguages(all).Select(l => l.Code));
+            Assert.All(all, l => Assert.Equal("all", l.GroupName));
         }
 
         [Fact]
