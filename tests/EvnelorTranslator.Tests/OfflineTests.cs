@@ -224,8 +224,10 @@ namespace Evnelor.Translator.Tests
             var image = ocr.TranslateImage(picture, "en_US", "de_DE");
             File.Delete(picture);
 
+            // The lines, and the texts the main window puts in the history.
             Assert.Equal(new[] { "Bob drinks milk", "in the garden today" }, image.SourceData.Select(l => l.Trim()));
-            Assert.Equal(new[] { "Bob trinkt Milch", "in die Garten heute" }, image.TranslatedText);
+            Assert.Equal("Bob drinks milk\nin the garden today", image.SourceText);
+            Assert.Equal("Bob trinkt Milch\nin die Garten heute", image.ResultText);
             using (var result = Image.FromFile(image.FilePath))
             {
                 Assert.Equal(new Size(900, 220), result.Size);

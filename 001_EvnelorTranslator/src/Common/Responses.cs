@@ -50,8 +50,16 @@ namespace Evnelor.Translator.Common
         public string FilePath { get; set; }
         public string[] SourceData { get; set; }
         public string[] TranslatedText { get; set; }
-        public string SourceText { get; set; }
-        public string ResultText { get; set; }
+        private string _sourceText, _resultText;
+
+        /// <summary>
+        /// When the server or engine gives only the lines (SourceData, TranslatedText), the texts
+        /// are those lines, without the line break the OCR engine ends each with, joined with "\n".
+        /// </summary>
+        public string SourceText { get => _sourceText ?? Join(SourceData); set => _sourceText = value; }
+        public string ResultText { get => _resultText ?? Join(TranslatedText); set => _resultText = value; }
+
+        private static string Join(string[] lines) => lines == null ? null : string.Join("\n", lines.Select(l => l?.TrimEnd('\r', '\n')));
     }
 
     public class TranslateUrlResponse
