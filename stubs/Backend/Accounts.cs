@@ -42,7 +42,7 @@ public static class Accounts
         string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         object Public(User u) => new { id = u.Id, uid = u.Uid, email = u.Email, windowsDesktop = (long?)null };
         IResult Answer(object data = null, string code = null, string message = null) =>
-            Results.Json(new { statusCode = message == null ? 200 : 400, data, errorCode = code, errorMessage = message });
+            Results.Json(new { statusCode = code == null ? 200 : 400, data, errorCode = code, errorMessage = message });
         IResult SignedIn(User u)
         {
             var token = NewToken();
@@ -64,8 +64,9 @@ public static class Accounts
             return Locked(() =>
             {
                 if (!email.Contains('@') || password.Length == 0) return Answer(null, "REGISTRATION__VALIDATION", "An e-mail address and a password are required");
+                // The code alone, with no message: the program offers to send the password then.
                 if (users.Any(u => u.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
-                    return Answer(null, "REGISTRATION__EMAIL_ALREADY_TAKEN", "This e-mail address is already registered");
+                    return Answer(null, "REGISTRATION__EMAIL_ALREADY_TAKEN");
                 var user = new User { Id = users.Count + 1, Uid = Guid.NewGuid().ToString(), Email = email, Username = f["username"], PasswordHash = Hash(password) };
                 users.Add(user);
                 return SignedIn(user);

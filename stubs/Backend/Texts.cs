@@ -136,12 +136,12 @@ public static class Texts
         return ms.ToArray();
     }
 
-    /// <summary>The plain text of a txt, html, rtf, docx or pdf file, paragraphs split by '\n'.</summary>
+    /// <summary>The plain text of a txt, html, rtf (also as the program's "rtflngv"), docx or pdf file, paragraphs split by '\n'.</summary>
     public static string Read(byte[] data, string ext) => ext.Trim('.').ToLowerInvariant() switch
     {
         "txt" => new StreamReader(new MemoryStream(data), Encoding.UTF8).ReadToEnd(),
         "html" or "htm" => WebUtility.HtmlDecode(Regex.Replace(Markup.Replace(Encoding.UTF8.GetString(data), m => Regex.IsMatch(m.Value, @"^<(/?(p|div|br|li|h\d|tr)\b)", RegexOptions.IgnoreCase) ? "\n" : ""), @"\n\s*\n+", "\n")).Trim(),
-        "rtf" => RtfToText(Ansi.GetString(data)),
+        "rtf" or "rtflngv" => RtfToText(Ansi.GetString(data)),
         "docx" => string.Join("\n", XDocument.Load(new ZipArchive(new MemoryStream(data)).GetEntry("word/document.xml")!.Open())
             .Descendants(W + "p").Select(p => string.Concat(p.Descendants(W + "t").Select(t => t.Value)))),
         "pdf" => PdfToText(Encoding.Latin1.GetString(data)),

@@ -68,7 +68,8 @@ namespace Evnelor.Translator.Tests
 
             var again = await Accounts.RegisterUser("Tester", email, Password);
             Assert.Equal("REGISTRATION__EMAIL_ALREADY_TAKEN", again.ErrorCode);
-            Assert.False(string.IsNullOrWhiteSpace(again.ErrorMessage));
+            // The code alone, so the program offers to send the password.
+            Assert.Null(again.ErrorMessage);
         }
 
         [Fact]

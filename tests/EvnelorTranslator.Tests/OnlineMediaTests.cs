@@ -75,7 +75,7 @@ namespace Evnelor.Translator.Tests
         }
 
         [Fact]
-        public async Task ConvertDocumentGivesTheConvertedBytes()
+        public async Task ConvertDocumentOpensAFileAsRtfAndSavesTheRtfAsDocx()
         {
             var path = TempFile(".txt", "Hello world");
 
@@ -84,6 +84,19 @@ namespace Evnelor.Translator.Tests
             Assert.True(result.IsSuccessful, result.ErrorMessage);
             Assert.StartsWith(@"{\rtf1", Encoding.ASCII.GetString(result.Value));
             Assert.Contains("Hello world", Encoding.ASCII.GetString(result.Value));
+            File.Delete(path);
+
+            // Saving sends the editor's RTF under the program's own ".rtflngv" name.
+            path = Path.ChangeExtension(path, ".rtflngv");
+            File.WriteAllBytes(path, result.Value);
+            var docx = await Online.ConvertDocument(path, ".docx", CancellationToken.None);
+
+            Assert.True(docx.IsSuccessful, docx.ErrorMessage);
+            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(docx.Value)))
+            using (var reader = new StreamReader(zip.GetEntry("word/document.xml").Open()))
+            {
+                Assert.Contains(">Hello world<", reader.ReadToEnd());
+            }
             File.Delete(path);
         }
 
