@@ -112,7 +112,8 @@ namespace Evnelor.Translator.Tests
                 Assert.Equal(firstTitle, Activation.GetNews().NewsData.First().Title);
                 var version = Activation.GetVersionUpdate().VersionUpdateData;
                 Assert.Equal(message, version.Message);
-                Assert.Equal(new Version(1, 0, 0, 0), version.VersionParsed);
+                // The stand-in offers the program's own version: nothing newer.
+                Assert.Equal(typeof(CylaniaTranslationService).Assembly.GetName().Version, version.VersionParsed);
             }
             finally
             {
