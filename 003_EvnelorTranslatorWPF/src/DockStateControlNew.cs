@@ -6,14 +6,16 @@ namespace Evnelor.Translator.WPF
 {
     /// <summary>
     /// Three toggles that show or hide the source pane (left), the target pane (centre) and the
-    /// side panel (right); all start shown. Each toggle raises its event when it changes, with
-    /// the toggle as the sender.
+    /// side panel (right); all start shown. Each toggle raises its event, with the toggle as the
+    /// sender, for the user's click and for a check that the click's handler makes (hiding one
+    /// pane shows the other), not for a change made in code otherwise (restoring the layout).
     /// </summary>
     public class DockStateControlNew : StackPanel
     {
         internal readonly ToggleButton leftButton;
         internal readonly ToggleButton centerButton;
         internal readonly ToggleButton rightButton;
+        private bool _clicking;
 
         public DockStateControlNew()
         {
@@ -30,8 +32,8 @@ namespace Evnelor.Translator.WPF
         private ToggleButton AddToggle(RoutedEventHandler changed)
         {
             var toggle = new ToggleButton { IsChecked = true };
-            toggle.Checked += changed;
-            toggle.Unchecked += changed;
+            toggle.Click += (s, e) => { _clicking = true; changed(s, e); _clicking = false; };
+            toggle.Checked += (s, e) => { if (_clicking) changed(s, e); };
             Children.Add(toggle);
             return toggle;
         }

@@ -18,6 +18,7 @@ using Microsoft.Win32;
 
 using Evnelor.Translator.Common;
 using Evnelor.Translator.Services;
+using Evnelor.Translator.WPF.Controls;
 
 using static Evnelor.Translator.Services.Logger;
 
@@ -455,6 +456,9 @@ namespace Evnelor.Translator.WPF
             sourceGrid = new Grid();
             sourceGrid.Children.Add(sourceTranslateTextGrid);
             sourceGrid.Children.Add(sourceBrowserGrid);
+            var sourceBusyIndicator = new BusyIndicator();
+            sourceBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsSourceTextBusy)) { Source = ViewModel });
+            sourceGrid.Children.Add(sourceBusyIndicator);
             sourceBorder = new Border { Child = sourceGrid };
 
             horizontalSplitter = new GridSplitter();
@@ -512,6 +516,9 @@ namespace Evnelor.Translator.WPF
             targetGrid = new Grid();
             targetGrid.Children.Add(targetTranslateTextGrid);
             targetGrid.Children.Add(targetBrowserGrid);
+            var targetBusyIndicator = new BusyIndicator();
+            targetBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsTargetTextBusy)) { Source = ViewModel });
+            targetGrid.Children.Add(targetBusyIndicator);
             targetBorder = new Border { Child = targetGrid };
 
             // Source and target layout
@@ -657,14 +664,25 @@ namespace Evnelor.Translator.WPF
             mainGrid.Children.Add(Place(storageGrid, 1, 1));
             Grid.SetRowSpan(storageGrid, 2);
 
-            Content = mainGrid;
+            mainGrid.SetBinding(IsEnabledProperty, new Binding(nameof(ViewModel.IsMainScreenEnabled)) { Source = ViewModel });
+
+            // The document progress holds the main grid, not the other way round: the grid is
+            // disabled while a translation runs, and the cancel button must stay enabled.
+            var fileBusyIndicator = new FileBusyIndicator { Content = mainGrid, CancelCommand = ViewModel.CancelTranslationCommand };
+            fileBusyIndicator.SetBinding(FileBusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsFileTranslationInProgress)) { Source = ViewModel });
+            fileBusyIndicator.SetBinding(FileBusyIndicator.BusyTextProperty, new Binding(nameof(ViewModel.FileTranslationProgressText)) { Source = ViewModel });
+            fileBusyIndicator.SetBinding(FileBusyIndicator.ProgressProperty, new Binding(nameof(ViewModel.FileTranslationProgress)) { Source = ViewModel });
+            fileBusyIndicator.SetResourceReference(FileBusyIndicator.CancelButtonTextProperty, "_loc_cancel");
+            Content = fileBusyIndicator;
 
             // Start with the texts one above the other, alignment on the source box, history in the
-            // side panel, and no site, image or engine shown.
+            // side panel, no site, image or engine shown, and the target buttons off until there is
+            // a target text.
             viewStateControl.rightRadioButton.IsChecked = true;
             textAlignControl.CommandTarget = rtbSource;
             siteGrid.Visibility = sourceBrowserGrid.Visibility = targetBrowserGrid.Visibility = imageGrid.Visibility = translateResultGrid.Visibility =
                 bookmarksGrid.Visibility = dictionaryControl.Visibility = Visibility.Collapsed;
+            UpdateTargetButtons();
         }
 
         private static Button CreateButton(RoutedEventHandler click, string textKey)

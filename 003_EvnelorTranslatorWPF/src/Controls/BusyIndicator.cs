@@ -1,5 +1,10 @@
+using System;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using Evnelor.Translator.WPF.Controls;
 
 
@@ -68,6 +73,52 @@ namespace Evnelor.Translator.WPF.Controls
             {
                 indicator.HasText = e.NewValue is string;
             }
+        }
+
+        /// <summary>
+        /// The plainest template: the content and, while busy, a panel over it with the ring, the
+        /// busy text and, when CanCancel is set, the cancel button.
+        /// </summary>
+        public BusyIndicator()
+        {
+            var ring = new FrameworkElementFactory(typeof(BusyStatusControl));
+            ring.SetBinding(BusyStatusControl.BusyStatusSizeProperty, FromIndicator(nameof(RingSize)));
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, FromIndicator(nameof(BusyText)));
+            var cancel = new FrameworkElementFactory(typeof(Button));
+            cancel.SetBinding(ContentProperty, FromIndicator(nameof(CancelButtonText)));
+            cancel.SetBinding(ButtonBase.CommandProperty, FromIndicator(nameof(CancelCommand)));
+            cancel.SetBinding(VisibilityProperty, FromIndicator(nameof(CanCancel), new BooleanToVisibilityConverter()));
+            Template = CreateTemplate(typeof(BusyIndicator), ring, text, cancel);
+        }
+
+        /// <summary>
+        /// Binds an element of the template to the indicator's property of that name.
+        /// </summary>
+        internal static Binding FromIndicator(string path, IValueConverter converter = null)
+        {
+            return new Binding(path) { RelativeSource = RelativeSource.TemplatedParent, Converter = converter };
+        }
+
+        /// <summary>
+        /// The template of both busy overlays: the content and, over it while IsBusy, a panel
+        /// that covers it and stacks the given elements in its middle.
+        /// </summary>
+        internal static ControlTemplate CreateTemplate(Type indicatorType, params FrameworkElementFactory[] children)
+        {
+            var panel = new FrameworkElementFactory(typeof(StackPanel));
+            panel.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            panel.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+            foreach (var child in children)
+                panel.AppendChild(child);
+            var cover = new FrameworkElementFactory(typeof(Border));
+            cover.SetValue(Border.BackgroundProperty, Brushes.White);
+            cover.SetBinding(VisibilityProperty, FromIndicator(nameof(IsBusy), new BooleanToVisibilityConverter()));
+            cover.AppendChild(panel);
+            var root = new FrameworkElementFactory(typeof(Grid));
+            root.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            root.AppendChild(cover);
+            return new ControlTemplate(indicatorType) { VisualTree = root };
         }
 
         public bool IsBusy

@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 namespace Evnelor.Translator.WPF.Controls
@@ -51,6 +53,27 @@ namespace Evnelor.Translator.WPF.Controls
                     indicator.ProgressText = null;
                 }
             }
+        }
+
+        /// <summary>
+        /// The plainest template: the content and, while busy, a panel over it with the busy text,
+        /// the progress bar, the percentage and the cancel button.
+        /// </summary>
+        public FileBusyIndicator()
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, BusyIndicator.FromIndicator(nameof(BusyText)));
+            var bar = new FrameworkElementFactory(typeof(ProgressBar));
+            bar.SetValue(WidthProperty, 200d);
+            bar.SetValue(HeightProperty, 16d);
+            bar.SetBinding(RangeBase.ValueProperty, BusyIndicator.FromIndicator(nameof(Value)));
+            bar.SetBinding(ProgressBar.IsIndeterminateProperty, BusyIndicator.FromIndicator(nameof(IsIndeterminate)));
+            var progressText = new FrameworkElementFactory(typeof(TextBlock));
+            progressText.SetBinding(TextBlock.TextProperty, BusyIndicator.FromIndicator(nameof(ProgressText)));
+            var cancel = new FrameworkElementFactory(typeof(Button));
+            cancel.SetBinding(ContentProperty, BusyIndicator.FromIndicator(nameof(CancelButtonText)));
+            cancel.SetBinding(ButtonBase.CommandProperty, BusyIndicator.FromIndicator(nameof(CancelCommand)));
+            Template = BusyIndicator.CreateTemplate(typeof(FileBusyIndicator), text, bar, progressText, cancel);
         }
 
         public bool IsBusy

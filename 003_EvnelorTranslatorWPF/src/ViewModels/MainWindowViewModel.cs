@@ -18,7 +18,7 @@ namespace Evnelor.Translator.WPF.ViewModels
         /// Nullable, so null is a state distinct from 0.
         /// </summary>
         private int? _fileTranslationProgress;
-        private bool _isMainScreenEnabled;
+        private bool _isMainScreenEnabled = true;
 
         public MainWindowViewModel()
         {
