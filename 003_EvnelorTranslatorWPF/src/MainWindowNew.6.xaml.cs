@@ -561,6 +561,10 @@ namespace Evnelor.Translator.WPF
 
             imageGrid = FillGrid(new Grid(), Orientation.Vertical, imgZoom, imageButtons);
             imageGrid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
+            var imageBusyIndicator = new BusyIndicator();
+            imageBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsImageTranslationBusy)) { Source = ViewModel });
+            Grid.SetRowSpan(imageBusyIndicator, 2);
+            imageGrid.Children.Add(imageBusyIndicator);
 
             translateGrid = FillGrid(new Grid(), Orientation.Vertical, siteGrid, layoutGrid);
             translateGrid.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
@@ -647,6 +651,10 @@ namespace Evnelor.Translator.WPF
             storageGrid.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
             storageGrid.Children.Add(Place(bookmarksGrid, 1, 0));
             storageGrid.Children.Add(Place(dictionaryControl, 1, 0));
+            var storageBusyIndicator = new BusyIndicator();
+            storageBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsStorageBusy)) { Source = ViewModel });
+            Grid.SetRowSpan(storageBusyIndicator, 2);
+            storageGrid.Children.Add(storageBusyIndicator);
 
             // Main grid
             translateColumn = new ColumnDefinition();

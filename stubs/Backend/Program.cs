@@ -83,8 +83,7 @@ app.MapPost("/v2/api/v3/translate", async (HttpRequest r) =>
     var target = Texts.Find(to);
     var source = Source(from, string.Join("\n", texts));
     if (target == null || source == null) return Unsupported(target == null ? to : from);
-    // Each text is answered trimmed of its outer white space.
-    var result = texts.Select(t => Texts.Translate(t?.Trim(), source.Code, target.Code)).ToArray();
+    var result = texts.Select(t => Texts.Translate(t, source.Code, target.Code)).ToArray();
     return Results.Json(new
     {
         err = (string)null, result = r.HasFormContentType ? (object)result[0] : result, from = Texts.Reply(source, to),

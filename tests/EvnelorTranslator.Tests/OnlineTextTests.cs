@@ -44,15 +44,15 @@ namespace Evnelor.Translator.Tests
         [Fact]
         public void TranslateArrayTranslatesEachRowInBatchesWithinTheLimit()
         {
-            // The answers come trimmed, so each translated row can be followed by its own space.
+            // Each translated row keeps the outer spaces it was sent with.
             var rows = new[] { "hello ", "good morning", "thanks", "the cat", " world" };
 
             var all = Online.TranslateArray(rows, "en", "de", 1000, CancellationToken.None, 2, 0);
             // The budget (20 characters) ends within the third row: it and the rest come back as they are.
             var limited = Online.TranslateArray(rows, "en", "de", 20, CancellationToken.None, 2, 0);
 
-            Assert.Equal(new object[] { "Hallo", "gut Morgen", "danke", "die Katze", "Welt" }, all.TranslatedArray);
-            Assert.Equal(new object[] { "Hallo", "gut Morgen", "thanks", "the cat", " world" }, limited.TranslatedArray);
+            Assert.Equal(new object[] { "Hallo ", "gut Morgen", "danke", "die Katze", " Welt" }, all.TranslatedArray);
+            Assert.Equal(new object[] { "Hallo ", "gut Morgen", "thanks", "the cat", " world" }, limited.TranslatedArray);
             Assert.Equal(new object[] { "Hallo" }, Online.TranslateArray(new[] { "hello" }, null, "de", 100, CancellationToken.None).TranslatedArray);
             Assert.Same(rows, Online.TranslateArray(rows, "de", "de", 1000, CancellationToken.None).Result);
             Assert.Throws<OperationCanceledException>(() => Online.TranslateArray(rows, "en", "de", 1000, new CancellationToken(true)));
