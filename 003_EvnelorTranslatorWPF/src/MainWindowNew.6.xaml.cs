@@ -456,9 +456,7 @@ namespace Evnelor.Translator.WPF
             sourceGrid = new Grid();
             sourceGrid.Children.Add(sourceTranslateTextGrid);
             sourceGrid.Children.Add(sourceBrowserGrid);
-            var sourceBusyIndicator = new BusyIndicator();
-            sourceBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsSourceTextBusy)) { Source = ViewModel });
-            sourceGrid.Children.Add(sourceBusyIndicator);
+            AddBusyIndicator(sourceGrid, nameof(ViewModel.IsSourceTextBusy));
             sourceBorder = new Border { Child = sourceGrid };
 
             horizontalSplitter = new GridSplitter();
@@ -516,9 +514,7 @@ namespace Evnelor.Translator.WPF
             targetGrid = new Grid();
             targetGrid.Children.Add(targetTranslateTextGrid);
             targetGrid.Children.Add(targetBrowserGrid);
-            var targetBusyIndicator = new BusyIndicator();
-            targetBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsTargetTextBusy)) { Source = ViewModel });
-            targetGrid.Children.Add(targetBusyIndicator);
+            AddBusyIndicator(targetGrid, nameof(ViewModel.IsTargetTextBusy));
             targetBorder = new Border { Child = targetGrid };
 
             // Source and target layout
@@ -561,10 +557,7 @@ namespace Evnelor.Translator.WPF
 
             imageGrid = FillGrid(new Grid(), Orientation.Vertical, imgZoom, imageButtons);
             imageGrid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
-            var imageBusyIndicator = new BusyIndicator();
-            imageBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsImageTranslationBusy)) { Source = ViewModel });
-            Grid.SetRowSpan(imageBusyIndicator, 2);
-            imageGrid.Children.Add(imageBusyIndicator);
+            AddBusyIndicator(imageGrid, nameof(ViewModel.IsImageTranslationBusy));
 
             translateGrid = FillGrid(new Grid(), Orientation.Vertical, siteGrid, layoutGrid);
             translateGrid.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
@@ -651,10 +644,7 @@ namespace Evnelor.Translator.WPF
             storageGrid.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
             storageGrid.Children.Add(Place(bookmarksGrid, 1, 0));
             storageGrid.Children.Add(Place(dictionaryControl, 1, 0));
-            var storageBusyIndicator = new BusyIndicator();
-            storageBusyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(nameof(ViewModel.IsStorageBusy)) { Source = ViewModel });
-            Grid.SetRowSpan(storageBusyIndicator, 2);
-            storageGrid.Children.Add(storageBusyIndicator);
+            AddBusyIndicator(storageGrid, nameof(ViewModel.IsStorageBusy));
 
             // Main grid
             translateColumn = new ColumnDefinition();
@@ -726,6 +716,17 @@ namespace Evnelor.Translator.WPF
             Grid.SetRow(element, row);
             Grid.SetColumn(element, column);
             return element;
+        }
+
+        /// <summary>
+        /// Lays a BusyIndicator over all rows of a pane, shown while the view model's flag is set.
+        /// </summary>
+        private void AddBusyIndicator(Grid pane, string isBusyPath)
+        {
+            var busyIndicator = new BusyIndicator();
+            busyIndicator.SetBinding(BusyIndicator.IsBusyProperty, new Binding(isBusyPath) { Source = ViewModel });
+            Grid.SetRowSpan(busyIndicator, Math.Max(1, pane.RowDefinitions.Count));
+            pane.Children.Add(busyIndicator);
         }
 
         /// <summary>
