@@ -220,7 +220,7 @@ namespace Evnelor.Translator.Services
 
                             //encoding
                             part = part.Replace("\r", ""); //symbol CR may cause the end of work of library used for translit, so it is better to remove it
-                            byte[] ptext = Encoding.UTF8.GetBytes(part);
+                            byte[] ptext = Encoding.UTF8.GetBytes(part + "\0");
                             byte[] pLang = Encoding.UTF8.GetBytes(sourceLanguageCode);
 
                             // Fresh buffers per chunk, so that results and unknown words from one
@@ -233,6 +233,7 @@ namespace Evnelor.Translator.Services
                                 res = TranslateWrapper.translateCylania(ptext, pres, 1, error);
                             else
                                 res = translateCylania(ptext, pLang, pres, 1, error, unknown); //index param =1 stands for first language pair, that defined as a "languagePair.current", index param =2 stands for linked language pair (must be defined in languagePair.current.linked)
+                            if (res != 0) throw new TranslateException($"translation failed: {error}", null, TranslateError.Unknown);
                             if (unknown.ToString().Trim().Length > 0) UnknownWords.Add(new Translator.Common.UnknownWords { From = _currentPair.SourceLanguage, To = _currentPair.TargetLanguage, Words = unknown.ToString().Trim() });
 
                             if (_currentPair?.LinkedPair != null)
@@ -242,12 +243,13 @@ namespace Evnelor.Translator.Services
                                 unknown = new StringBuilder(_ctranslatorBufferSize, Int32.MaxValue);
                                 // The English output of the first pass becomes the input of the
                                 // second pass, after ToUpperFirstLetter.
-                                ptext = Encoding.UTF8.GetBytes(pres.ToString().ToUpperFirstLetter());
+                                ptext = Encoding.UTF8.GetBytes(pres.ToString().ToUpperFirstLetter() + "\0");
                                 pres.Clear();
                                 if (_currentPair.LinkedPair.IsLangPack2Used) //linked pair could be from language_pack_2 or older one version (for example lv-en model packages)
                                     res = TranslateWrapper.translateCylania(ptext, pres, 2, error);
                                 else
                                     res = translateCylania(ptext, pLang, pres, 2, error, unknown);
+                                if (res != 0) throw new TranslateException($"translation failed: {error}", null, TranslateError.Unknown);
                                 if (unknown.ToString().Trim().Length > 0) UnknownWords.Add(new Translator.Common.UnknownWords { From = _currentPair.LinkedPair.SourceLanguage, To = _currentPair.LinkedPair.TargetLanguage, Words = unknown.ToString().Trim() });
                             }
 
@@ -451,6 +453,8 @@ namespace Evnelor.Translator.Services
                 StringBuilder error = new StringBuilder(1000, Int32.MaxValue);
                 Int32 res = closeCylania(1, error); //free memory and shutdown translation library
                 res = closeCylania(2, error);
+                res = TranslateWrapper.closeCylania(1, error);
+                res = TranslateWrapper.closeCylania(2, error);
             }
             catch (Exception)
             {
@@ -490,10 +494,10 @@ namespace Evnelor.Translator.Services
                                 // because only then was it initialised.
                                 if (_currentPair != null)
                                 {
-                                    res_fre = TranslateWrapper.closeCylania(1, error);  //we need to free translit library memeory before loading new model
+                                    res_fre = _currentPair.IsLangPack2Used ? TranslateWrapper.closeCylania(1, error) : closeCylania(1, error);  //we need to free translit library memeory before loading new model
                                     if (_currentPair.LinkedPair != null)
                                     {
-                                        res_fre = TranslateWrapper.closeCylania(2, error);
+                                        res_fre = _currentPair.LinkedPair.IsLangPack2Used ? TranslateWrapper.closeCylania(2, error) : closeCylania(2, error);
                                     }
                                 }
 
@@ -501,20 +505,22 @@ namespace Evnelor.Translator.Services
                                 // Otherwise the second pass in Translate reads a slot that was not
                                 // initialised for this pair.
                                 nres = TranslateWrapper.initCylania(pair.ExportModelDir, pair.FromSpmModel, pair.ToSpmModel, 1, error);
+                                if (nres != 0) throw new TranslateException($"language model not loaded: {error}", null, TranslateError.Unknown);
                                 if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                 {
-                                    nres = TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error);  //linked pair could be from language_pack_2 or older one version (for example lv-en model packages)
+                                    nres = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);  //linked pair could be from language_pack_2 or older one version (for example lv-en model packages)
                                     Console.WriteLine($"{DateTime.Now} init 2 code {nres} error {error}");
+                                    if (nres != 0) throw new TranslateException($"language model not loaded: {error}", null, TranslateError.Unknown);
                                 }
 
                                 TimeSpan duration = DateTime.Now - st;
 
-                                // Set only after both inits return. An exception is swallowed here
-                                // and leaves _currentPair at the previous pair, even though its
-                                // models may already be closed.
+                                // Set only after both inits succeed. On a failure the previous
+                                // pair's models may already be closed, so _currentPair is cleared
+                                // and the error goes on to Translate.
                                 _currentPair = pair;
                             }
-                            catch (Exception) { }
+                            catch (Exception) { _currentPair = null; throw; }
                         }
                         else throw new TranslateException("translation library files (Cylania_C_Translator_Lib.dll, tensorflow.dll, sentencepiece.dll) not found", null, TranslateError.Unknown);
                     }
@@ -532,27 +538,29 @@ namespace Evnelor.Translator.Services
                                 StringBuilder error = new StringBuilder(1000, Int32.MaxValue);
                                 if (_currentPair != null)
                                 {
-                                    res_fre = closeCylania(1, error);  //we need to free translit library memeory before loading new model
+                                    res_fre = _currentPair.IsLangPack2Used ? TranslateWrapper.closeCylania(1, error) : closeCylania(1, error);  //we need to free translit library memeory before loading new model
                                     if (_currentPair.LinkedPair != null)
                                     {
-                                        res_fre = closeCylania(2, error);
+                                        res_fre = _currentPair.LinkedPair.IsLangPack2Used ? TranslateWrapper.closeCylania(2, error) : closeCylania(2, error);
                                     }
                                 }
 
                                 // The last argument, 1, asks the library to report unknown words
                                 // into the buffer given to translateCylania.
                                 nres = initCylania(pair.ModelPath, pair.PtTablePath, BEAM_SEARCH, 1, error, 1);
+                                if (nres != 0) throw new TranslateException($"language model not loaded: {error}", null, TranslateError.Unknown);
                                 if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                 {
-                                    nres = initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
+                                    nres = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
                                     Console.WriteLine($"{DateTime.Now} init 2 code {nres} error {error}");
+                                    if (nres != 0) throw new TranslateException($"language model not loaded: {error}", null, TranslateError.Unknown);
                                 }
 
                                 TimeSpan duration = DateTime.Now - st;
 
                                 _currentPair = pair;
                             }
-                            catch (Exception) { }
+                            catch (Exception) { _currentPair = null; throw; }
                         }
                         else throw new TranslateException("translation library files (cylania_ctranslator.dll, libgcc_s_dw2-1.dll, libstdc++-6.dll) not found", null, TranslateError.Unknown);
                     }

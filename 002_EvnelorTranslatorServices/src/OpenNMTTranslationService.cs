@@ -302,6 +302,7 @@ namespace Evnelor.Translator.Services
                         {
                             res = translateCylania(inputText, src, translationBuffer, 1, error, unknownWordsBuffer);
                         }
+                        if (res != 0) throw new TranslateException($"translation failed: {error}");
                         if (unknownWordsBuffer.ToString().Trim().Length > 0)
                         {
                             unknownWordsList.Add(new UnknownWords() { From = _currentPair.SourceLanguage, To = _currentPair.TargetLanguage, Words = unknownWordsBuffer.ToString().Trim() });
@@ -324,6 +325,7 @@ namespace Evnelor.Translator.Services
                             {
                                 res = translateCylania(inputText, src, translationBuffer, 2, error, unknownWordsBuffer);
                             }
+                            if (res != 0) throw new TranslateException($"translation failed: {error}");
                             if (unknownWordsBuffer.ToString().Trim().Length > 0)
                             {
                                 unknownWordsList.Add(new UnknownWords() { From = _currentPair.LinkedPair.SourceLanguage, To = _currentPair.LinkedPair.TargetLanguage, Words = unknownWordsBuffer.ToString().Trim() });
@@ -592,10 +594,12 @@ namespace Evnelor.Translator.Services
                                     // Pack-2 init: export folder plus source and target
                                     // sentencepiece models.
                                     res = TranslateWrapper.initCylania(pair.ExportModelDir, pair.FromSpmModel, pair.ToSpmModel, 1, error);
+                                    if (res != 0) throw new TranslateException($"language model not loaded: {error}");
                                     if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                     {
                                         res = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
                                         System.Console.WriteLine($"{DateTime.Now} init 2 code {res} error {error}");
+                                        if (res != 0) throw new TranslateException($"language model not loaded: {error}");
                                     }
 
                                     var spentTime = DateTime.Now - start;
@@ -604,6 +608,9 @@ namespace Evnelor.Translator.Services
                                 catch (Exception ex)
                                 {
                                     Logger.Log.Warn(ex.Message, ex);
+                                    // The previous pair's slots may already be closed, so no pair counts as loaded.
+                                    _currentPair = null;
+                                    throw;
                                 }
                             }
                             else
@@ -631,10 +638,12 @@ namespace Evnelor.Translator.Services
 
                                     // The last argument 1 asks the engine to report unknown words.
                                     res = initCylania(pair.ModelPath, pair.PtTablePath, BEAM_SEARCH, 1, error, 1);
+                                    if (res != 0) throw new TranslateException($"language model not loaded: {error}");
                                     if (pair.LinkedPair != null && pair.LinkedPair.IsValid)
                                     {
                                         res = pair.LinkedPair.IsLangPack2Used ? TranslateWrapper.initCylania(pair.LinkedPair.ExportModelDir, pair.LinkedPair.FromSpmModel, pair.LinkedPair.ToSpmModel, 2, error) : initCylania(pair.LinkedPair.ModelPath, pair.LinkedPair.PtTablePath, BEAM_SEARCH, 2, error, 1);
                                         System.Console.WriteLine($"{DateTime.Now} init 2 code {res} error {error}");
+                                        if (res != 0) throw new TranslateException($"language model not loaded: {error}");
                                     }
 
                                     var spentTime = DateTime.Now - start;
@@ -643,6 +652,9 @@ namespace Evnelor.Translator.Services
                                 catch (Exception ex)
                                 {
                                     Logger.Log.Warn(ex.Message, ex);
+                                    // The previous pair's slots may already be closed, so no pair counts as loaded.
+                                    _currentPair = null;
+                                    throw;
                                 }
                             }
                             else

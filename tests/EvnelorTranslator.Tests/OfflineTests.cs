@@ -191,6 +191,18 @@ namespace Evnelor.Translator.Tests
         }
 
         [Fact]
+        public void APackTheEngineCannotLoadGivesItsErrorAndThePairBeforeLoadsAgain()
+        {
+            Install("opennmt/de.zip");
+            var fr = Install("language_pack_2/fr.zip");
+            Assert.Equal("Milch", Offline.Translate("milk", "en_US", "de_DE").Result);
+            File.Delete(Path.Combine(fr.LocalPath, "en-fr", "glossary.tsv"));
+
+            Assert.Contains("glossary.tsv", Assert.Throws<TranslateException>(() => Offline.Translate("milk", "en_US", "fr_FR")).Message);
+            Assert.Equal("Milch", Offline.Translate("milk", "en_US", "de_DE").Result);
+        }
+
+        [Fact]
         public void TheDictionaryPackAnswersMeaningsAndAutocomplete()
         {
             Install("wordNet_pack/en.zip");
