@@ -535,8 +535,13 @@ namespace Evnelor.Translator.Services
 					do
 					{
 						var bufferResult = new ArraySegment<byte>(new byte[1024]);
-						result = await webSocket.ReceiveAsync(bufferResult, CancellationToken.None);
-						var responseJson = Encoding.UTF8.GetString(bufferResult.Array, 0, result.Count);
+						var message = new MemoryStream();
+						do
+						{
+							result = await webSocket.ReceiveAsync(bufferResult, CancellationToken.None);
+							message.Write(bufferResult.Array, 0, result.Count);
+						} while (!result.EndOfMessage);
+						var responseJson = Encoding.UTF8.GetString(message.ToArray());
 						System.Console.WriteLine(responseJson);
 						var obj = _serializer.Deserialize<DocResponse>(responseJson);
 						if (obj?.type == "finalResponse")
@@ -647,7 +652,8 @@ namespace Evnelor.Translator.Services
 						{
 							var svgDocument = SvgDocument.Open(fileName);
 							fileName = Path.ChangeExtension(fileName, ".png");
-							svgDocument.Draw().Save(fileName, ImageFormat.Png);
+							using (var bitmap = svgDocument.Draw())
+								bitmap.Save(fileName, ImageFormat.Png);
 						}
 						retval.FilePath = fileName;
 					}
@@ -825,7 +831,7 @@ namespace Evnelor.Translator.Services
 					myWebClient.Encoding = Encoding.UTF8;
 					myWebClient.Headers.Set("Authorization", BACKENSTER_H);
 
-					var requestString = $"https://service.example/v2/api/v3/getSentencesByWord?from={fromCode}&to={toCode}&word={word}&platform=windowsDesktop&uuid={AppUuid}";
+					var requestString = $"https://service.example/v2/api/v3/getSentencesByWord?from={fromCode}&to={toCode}&word={Uri.EscapeDataString(word)}&platform=windowsDesktop&uuid={AppUuid}";
 					var responseText = myWebClient.DownloadString(requestString);
 					sentencesByWordResponse = _serializer.Deserialize<SentencesByWordResponse>(responseText);
 					if (sentencesByWordResponse.Err != null)
@@ -913,7 +919,7 @@ namespace Evnelor.Translator.Services
 					myWebClient.Encoding = Encoding.UTF8;
 					myWebClient.Headers.Set("Authorization", BACKENSTER_H);
 
-					string requestString = $"https://service.example/v2/api/v3/wordDictionary?platform={PLATFORM_NAME}&text={word}&lang={langCode}&uuid=" + AppUuid;
+					string requestString = $"https://service.example/v2/api/v3/wordDictionary?platform={PLATFORM_NAME}&text={Uri.EscapeDataString(word)}&lang={langCode}&uuid=" + AppUuid;
 					string responseText = myWebClient.DownloadString(requestString);
 					dict = _serializer.Deserialize<Dictionary<string, object>>(responseText);
 					if (dict != null && dict.ContainsKey("err") && dict["err"] != null)
@@ -2296,7 +2302,7 @@ namespace Evnelor.Translator.Services
 						File.Delete(filePath);
 				}
 
-				if (!string.IsNullOrWhiteSpace(item.UpdatePath) && !item.IsUpdateInstalling)
+				if (!e.Cancelled && e.Error == null && !string.IsNullOrWhiteSpace(item.UpdatePath) && !item.IsUpdateInstalling)
 				{
 					DownloadItem(item, true);
 					item.IsUpdateInstalling = true;

@@ -749,7 +749,10 @@ namespace Evnelor.Translator.Services
 
                             savePath = Path.ChangeExtension(savePath, ".png");
 
-                            document.Draw().Save(savePath, ImageFormat.Png);
+                            using (var bitmap = document.Draw())
+                            {
+                                bitmap.Save(savePath, ImageFormat.Png);
+                            }
                         }
 
                         translatedImage.FilePath = savePath;
@@ -2183,10 +2186,10 @@ namespace Evnelor.Translator.Services
                 }
 
                 // An item with an UpdatePath gets that download started right after the first
-                // transfer completes, whatever its outcome, and DownloadModelCompleted is held
-                // back until that second transfer finishes. Listeners therefore see one event per
-                // item.
-                if (!string.IsNullOrWhiteSpace(downloadItem.UpdatePath) && !downloadItem.IsUpdateInstalling)
+                // transfer completes successfully, and DownloadModelCompleted is held back until
+                // that second transfer finishes. Listeners therefore see one event per item; a
+                // paused, cancelled or failed first transfer raises its own.
+                if (!e.Cancelled && e.Error == null && !string.IsNullOrWhiteSpace(downloadItem.UpdatePath) && !downloadItem.IsUpdateInstalling)
                 {
                     DownloadItem(downloadItem, true);
                     downloadItem.IsUpdateInstalling = true;

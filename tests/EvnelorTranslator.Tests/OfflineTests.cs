@@ -155,6 +155,22 @@ namespace Evnelor.Translator.Tests
 
             Delete(item);
             Assert.DoesNotContain(InstalledList(), i => i.LanguageCode == "en" && i.Type == ModelType.ocr);
+
+            // A pack with an update (here its own archive): a cancel or a pause of the first transfer ends
+            // there, and the resume installs the pack and then its update.
+            item.UpdatePath = item.ServerPath;
+            var stopped = false;
+            cancelled = Download(item, p => stopped = stopped || Downloader.CancelDownload(item));
+            Assert.True(cancelled.Cancelled && !cancelled.IsPaused);
+            Assert.False(Directory.Exists(Path.Combine(ModelsFolder, "tesseract", "en")));
+            stopped = false;
+            paused = Download(item, p => stopped = stopped || Downloader.PauseDownload(item));
+            Assert.True(paused.Cancelled && paused.IsPaused);
+            Assert.Equal(zip, item.LocalPath);
+            completed = Download(item);
+            Assert.Null(completed.Error);
+            Assert.False(completed.Cancelled || completed.IsPaused || item.IsUpdateInstalling);
+            Assert.Equal(item.Size, new FileInfo(Path.Combine(item.LocalPath, "en.traineddata")).Length);
         }
 
         [Fact]
