@@ -29,7 +29,7 @@ namespace Evnelor.Translator.Services
             var asm = Assembly.GetEntryAssembly();
             var resourceNames = asm.GetManifestResourceNames();
             // Flag images are looked up in the first manifest resource of the entry assembly.
-            var set = new ResourceSet(asm.GetManifestResourceStream(resourceNames[0]));
+            using var set = new ResourceSet(asm.GetManifestResourceStream(resourceNames[0]));
 
             var languages = new List<Language>();
             foreach (var respLang in Result)

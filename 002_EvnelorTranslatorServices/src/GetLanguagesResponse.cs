@@ -35,7 +35,7 @@ namespace Evnelor.Translator.Services
             var resourceNames = assembly.GetManifestResourceNames();
             // The first manifest resource of the entry assembly is taken as the flag image set, so
             // resource order matters.
-            var flags = new ResourceSet(assembly.GetManifestResourceStream(resourceNames[0]));
+            using var flags = new ResourceSet(assembly.GetManifestResourceStream(resourceNames[0]));
 
             var retval = new List<Language>();
 

@@ -71,6 +71,7 @@ namespace Evnelor.Translator.Services
                 registryKey = Registry.CurrentUser.CreateSubKey(REGISTRY_KEY_PATH);
                 registryKey.SetValue(DOWNLOADS_PATH_KEY, defaultAppFolder);
             }
+            registryKey?.Dispose();
             var commonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
             // Order matters: the legacy paths must be built while _ad and _ud still hold only the
@@ -105,7 +106,7 @@ namespace Evnelor.Translator.Services
                 retval = Path.Combine(GetCylaniaUserFolder(), "Downloads");
                     if (!IsUWP)
                     {
-                        RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH);
+                        using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH);
                         // Once the key exists, its value takes over. A key without the value
                         // yields string.Empty rather than the default folder.
                         if (registryKey != null)
@@ -129,7 +130,7 @@ namespace Evnelor.Translator.Services
             {
                 string oldPath = GetDownloadsFolder();
 
-                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
+                using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
                 // Ignored when the key is missing or the target folder does not exist yet. In that
                 // case nothing is written and no event fires.
                 if (registryKey != null && Directory.Exists(downloadsPath))

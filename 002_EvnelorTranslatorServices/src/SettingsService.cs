@@ -45,10 +45,10 @@ namespace Evnelor.Translator.Services
                 Directory.CreateDirectory(path);
             }
 
-            if (!IsUWP)
+            if (!IsUWP && string.IsNullOrEmpty(GetDownloadsFolder()))
             {
-                // Each construction stores the default folder in the registry, replacing any value
-                // written earlier, including one set through SetDownloadsFolder.
+                // The default folder is stored only when the key holds no folder, so one set
+                // through SetDownloadsFolder is kept; a missing key already gives the default.
                 SetRegistryValue(DOWNLOADS_PATH_KEY, path);
             }
 
@@ -73,7 +73,7 @@ namespace Evnelor.Translator.Services
                 result = Path.Combine(GetCylaniaUserFolder(), "Downloads");
                 if (!IsUWP)
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH);
+                    using RegistryKey key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH);
                     if (key != null)
                     {
                         // If the key exists but has no DownloadsPath value, the result is an empty
@@ -350,7 +350,7 @@ namespace Evnelor.Translator.Services
             try
             {
                 // Opens the key for writing, or creates it on first use.
-                RegistryKey subKeyRegistry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey(REGISTRY_KEY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                using RegistryKey subKeyRegistry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey(REGISTRY_KEY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (subKeyRegistry != null)
                 {
                     subKeyRegistry.SetValue(valueName, value);

@@ -68,7 +68,7 @@ namespace Evnelor.Translator.Services
             speechSynthesizerDirections.AddRange(DefaultSynthesizerLangs);
             try
             {
-                SpeechSynthesizer synthesizer = new SpeechSynthesizer();
+                using SpeechSynthesizer synthesizer = new SpeechSynthesizer();
                 // Get a collection of all installed voices in the synthesizer
                 ReadOnlyCollection<InstalledVoice> voices = synthesizer.GetInstalledVoices();
                 foreach (var v in voices)

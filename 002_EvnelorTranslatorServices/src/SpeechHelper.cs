@@ -68,7 +68,7 @@ namespace Evnelor.Translator.Services
             // always returned.
             try
             {
-                SpeechSynthesizer s = new SpeechSynthesizer();
+                using SpeechSynthesizer s = new SpeechSynthesizer();
                 ReadOnlyCollection<InstalledVoice> installedVoices = s.GetInstalledVoices();
 
                 foreach (InstalledVoice voice in installedVoices)

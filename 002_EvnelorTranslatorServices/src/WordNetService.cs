@@ -133,27 +133,35 @@ namespace Evnelor.Translator.Services
                     string currentPath = Path.Combine(oldFolder, "Models", "wordNet_pack", "en");
                     string newPath = Path.Combine(newFolder, "Models", "wordNet_pack", "en");
 
-                    if (Directory.Exists(currentPath))
+                    // The same folder chosen again keeps its pack where it is.
+                    if (Directory.Exists(currentPath) && !string.Equals(currentPath, newPath, StringComparison.OrdinalIgnoreCase))
                     {
                         DirectoryInfo destDir = new DirectoryInfo(newPath);
-                        // Directory.Move fails when the target exists or its parent is missing, so
-                        // an existing target is deleted first, and otherwise its parent is
-                        // created.
+                        // Directory.Move cannot cross drives and fails while the library holds the
+                        // pack open, so the files are copied: an existing target is deleted first,
+                        // and otherwise its parent is created.
                         if (destDir.Exists)
                             destDir.Delete(true);
                         else
                         if (!destDir.Parent.Exists)
                             Directory.CreateDirectory(destDir.Parent.FullName);
-                        Directory.Move(currentPath, newPath);
+                        foreach (string file in Directory.GetFiles(currentPath, "*", SearchOption.AllDirectories))
+                        {
+                            string newFile = newPath + file.Substring(currentPath.Length);
+                            Directory.CreateDirectory(Path.GetDirectoryName(newFile));
+                            File.Copy(file, newFile);
+                        }
 
                         // Re-initialise the library so it loads from the folder currently given by
-                        // settings.
+                        // settings, then the old copy is deleted.
                         Init();
+                        Directory.Delete(currentPath, true);
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Log?.Error(ex.Message, ex);
             }
         }
 

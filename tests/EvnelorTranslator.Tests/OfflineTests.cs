@@ -204,6 +204,31 @@ namespace Evnelor.Translator.Tests
         }
 
         [Fact]
+        public void TheDictionaryPackStaysWhenItsFolderIsChosenAgainAndMovesToAnotherDrive()
+        {
+            var pack = Install("wordNet_pack/en.zip");
+            var settings = GSP.Get<ISettingsService>();
+            var saved = settings.GetDownloadsFolder();
+            // Another drive: /dev/shm is a file system of its own.
+            var chosen = Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(chosen);
+            try
+            {
+                settings.SetDownloadsFolder(saved);
+                Assert.True(File.Exists(Path.Combine(pack.LocalPath, "wordnet.tsv")));
+
+                settings.SetDownloadsFolder(chosen);
+                Assert.True(File.Exists(Path.Combine(chosen, "Models", "wordNet_pack", "en", "wordnet.tsv")));
+                Assert.Equal("book", GSP.Get<IDictionaryService>().GetLexicalMeaning("Book", "en_US", "de_DE").Result.Word);
+            }
+            finally
+            {
+                settings.SetDownloadsFolder(saved);
+                Directory.Delete(chosen, true);
+            }
+        }
+
+        [Fact]
         public void AnInstalledOcrPackReadsAPictureAndTranslatesItOffline()
         {
             Install("opennmt/de.zip");
