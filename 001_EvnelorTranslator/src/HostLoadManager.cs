@@ -21,13 +21,13 @@ namespace Evnelor.Translator
         }
 
         /// <summary>
-        /// Returns a loaded assembly whose simple name (text before the first comma) equals
-        /// args.Name. Returning null leaves the request unresolved.
+        /// Returns a loaded assembly whose simple name (text before the first comma) equals that
+        /// of args.Name. Returning null leaves the request unresolved.
         /// </summary>
         public Assembly AssemblyResolveHandler(object sender, ResolveEventArgs args)
         {
             var result = AppDomain.CurrentDomain.GetAssemblies()
-                .FirstOrDefault(a => a.FullName.Split(',').First() == args.Name);
+                .FirstOrDefault(a => a.FullName.Split(',').First() == args.Name.Split(',').First());
 
             return result;
         }

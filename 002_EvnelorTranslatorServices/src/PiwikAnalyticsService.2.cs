@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Evnelor.Translator.Common;
@@ -85,7 +86,7 @@ namespace Evnelor.Translator.Services
         public void RecordEvent(string category, string action, object paramsDynamic)
         {
             RefreshExtraProperties();
-            var dict = ToDictionary(paramsDynamic);
+            var dict = ToDictionary(paramsDynamic) ?? new Dictionary<string, object>();
             var list = new List<string>(dict.Count);
             foreach (var kv in dict)
             {
@@ -288,6 +289,10 @@ namespace Evnelor.Translator.Services
         /// </summary>
         public void RefreshExtraProperties()
         {
+            // Before the tracker exists there is nothing to update; GetTracker sets the slots.
+            if (_tracker == null)
+                return;
+
             var analytics = AnalyticsInfo.Instance;
 
             _tracker.SetCustomVariable(1, "voice_speed", analytics.voice_speed.ToString());
@@ -333,8 +338,10 @@ namespace Evnelor.Translator.Services
         /// <summary>
         /// Builds the tracker once and reuses it. Each build counts as one new visit: the count
         /// read from the file goes out with this visit, and the count plus one is saved. On first
-        /// run the count is 0 and 1 is saved; the next build sends 1 and saves 2.
+        /// run the count is 0 and 1 is saved; the next build sends 1 and saves 2. Synchronized, so
+        /// threads that ask at the same time share one build.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private PiwikTracker GetTracker()
         {
             if (_tracker == null)
@@ -441,11 +448,10 @@ namespace Evnelor.Translator.Services
                                     tracker.DoTrackEvent(piwikEvent.Category, piwikEvent.Action, piwikEvent.Name, piwikEvent.Value);
                                 }
                                 _dbContext.Events.Remove(piwikEvent);
+                                // Saved per row, so a throw inside the loop keeps only the rows
+                                // not yet sent.
+                                _dbContext.SaveChanges();
                             }
-                            // Removals are saved only once, after the whole loop. A throw inside
-                            // the loop skips this, and every row stays stored, including ones
-                            // already sent.
-                            _dbContext.SaveChanges();
                         }
                         _offlineEventsExists = false;
                     }

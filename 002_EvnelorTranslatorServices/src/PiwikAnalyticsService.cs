@@ -353,6 +353,8 @@ namespace Evnelor.Translator.Services
             return value ? "on" : "off";
         }
 
+        // Synchronized, so threads that ask at the same time share one build and one visit.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private PiwikTracker GetTracker()
         {
             if (_tracker == null)
@@ -466,8 +468,8 @@ namespace Evnelor.Translator.Services
 
         /// <summary>
         /// Replays stored rows on a background thread. A row with a page name becomes a page view,
-        /// any other row an event. Removals are saved once, after the loop. If a send throws part
-        /// way, nothing is saved and every row is replayed on the next attempt.
+        /// any other row an event. Each removal is saved once its row is sent, so if a send throws
+        /// part way, only the rows not yet sent are replayed on the next attempt.
         /// </summary>
         private void SendOfflineEvents()
         {
@@ -492,8 +494,8 @@ namespace Evnelor.Translator.Services
                                 tracker.DoTrackEvent(evnt.Category, evnt.Action, evnt.Name, evnt.Value);
                             }
                             _dbContext.Events.Remove(evnt);
+                            _dbContext.SaveChanges();
                         }
-                        _dbContext.SaveChanges();
                     }
 
                     // Cleared even when there is no tracker or no context, so later sends do not

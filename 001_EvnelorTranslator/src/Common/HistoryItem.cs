@@ -14,9 +14,8 @@ namespace Evnelor.Translator.Common
 
         /// <summary>
         /// Removes line breaks and caps the text at 200 characters, so 250 characters without
-        /// breaks gives the first 200. The cap comes from the length before breaks are removed. If
-        /// that cap is longer than the stripped text, Substring throws and the whole text is
-        /// returned with only Environment.NewLine removed.
+        /// breaks gives the first 200. The cap comes from the length after breaks are removed. A
+        /// null text gives null.
         /// </summary>
         public string SourceTextTrimmed
         {
@@ -24,12 +23,12 @@ namespace Evnelor.Translator.Common
             {
                 try
                 {
-                    return SourceText.Replace("\n", "").Replace("\r", "")
-                        .Substring(0, SourceText.Length > 200 ? 200 : SourceText.Length);
+                    var text = SourceText.Replace("\n", "").Replace("\r", "");
+                    return text.Substring(0, text.Length > 200 ? 200 : text.Length);
                 }
                 catch
                 {
-                    return SourceText.Replace(Environment.NewLine, "");
+                    return SourceText?.Replace(Environment.NewLine, "");
                 }
             }
         }
@@ -42,12 +41,12 @@ namespace Evnelor.Translator.Common
             {
                 try
                 {
-                    return TargetText.Replace("\n", "").Replace("\r", "")
-                        .Substring(0, TargetText.Length > 200 ? 200 : TargetText.Length);
+                    var text = TargetText.Replace("\n", "").Replace("\r", "");
+                    return text.Substring(0, text.Length > 200 ? 200 : text.Length);
                 }
                 catch
                 {
-                    return TargetText.Replace(Environment.NewLine, "");
+                    return TargetText?.Replace(Environment.NewLine, "");
                 }
             }
         }

@@ -48,6 +48,7 @@ namespace Evnelor.Translator.Services.Piwik
                 // Any failure is only written to the console and null is returned, so callers must
                 // check for null.
                 Console.WriteLine(ex);
+                db = null;
             }
             return db;
         }
