@@ -69,12 +69,16 @@ namespace Evnelor.Translator.WPF
                                 return;
                             }
                         }
-                        else
+                        else if (response.ErrorCode == null && response.ErrorMessage == null)
                         {
                             // On success UserInfo can still be null when the response carries no
                             // Data or User.
                             UserInfo = response?.Data?.User;
                             DialogResult = true;
+                        }
+                        else
+                        {
+                            MessageBox.Show(this, string.Format("{0}", Application.Current.TryFindResource("RegistrationUnknownError")), string.Format("{0}", Application.Current.TryFindResource("_loc_alert_title_error")), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         }
                     }
                     else
@@ -82,7 +86,7 @@ namespace Evnelor.Translator.WPF
                         MessageBox.Show(this, string.Format("{0}", Application.Current.TryFindResource("RegistrationUnknownError")), string.Format("{0}", Application.Current.TryFindResource("_loc_alert_title_error")), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
 
-                    // Reached after success, after recovery, or after a null response.
+                    // Reached after success, after recovery, or after a null or failed response.
                     this.Close();
                 }
             }

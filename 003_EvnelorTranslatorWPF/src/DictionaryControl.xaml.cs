@@ -54,6 +54,8 @@ namespace Evnelor.Translator.WPF
         IMainWindow _mainWindow;
         DispatcherTimer _timer;
         string _lexicalWord = string.Empty;
+        // Each lookup takes the next number, and only the latest one fills the panel.
+        int _lookupNumber;
         bool _sourceClicked = false;
         bool _targetClicked = false;
         public string SourceText { get; private set; }
@@ -124,6 +126,7 @@ namespace Evnelor.Translator.WPF
                         // not touch dependency properties, which belong to the dispatcher thread.
                         var sourceCode = SourceLanguage?.Code;
                         var targetCode = TargetLanguage?.Code;
+                        var lookupNumber = ++_lookupNumber;
                         lbDictionary.ItemsSource = null;
                         // This assumes the document's first block is the Paragraph declared in the
                         // XAML.
@@ -170,6 +173,8 @@ namespace Evnelor.Translator.WPF
                                 // before the panel is filled.
                                 Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
                                 {
+                                    // A later lookup has cleared the panel; its own results go there.
+                                    if (lookupNumber != _lookupNumber) return;
                                     dictionaryProgress.Visibility = dictionaryProgress2.Visibility = Visibility.Hidden;
                                     // With no parts of speech, the speak button is still shown.
                                     // _lexicalWord stays empty, so btnSpeak_Click speaks
@@ -217,6 +222,8 @@ namespace Evnelor.Translator.WPF
                                                         {
                                                             paragraph.Inlines.Add(new Run(" • ") { Foreground = Brushes.Black, BaselineAlignment = BaselineAlignment.Center });
                                                             var nextQuoteIndex = meaningString.IndexOf('"', quoteIndex + 1);
+                                                            // A quote with no closing quote runs to the end.
+                                                            if (nextQuoteIndex < 0) nextQuoteIndex = meaningString.Length - 1;
                                                             // The length covers both quote characters. For
                                                             // example, with quotes at 16 and 29 the part is 14
                                                             // characters long, quotes included, and that text is

@@ -72,6 +72,8 @@ namespace Evnelor.Translator.WPF
 		#endregion
 
 		private string _lexicalWord = string.Empty;
+		// Each lookup takes the next number, and only the latest one renders its results.
+		private int _lookupNumber;
 		private readonly SolidColorBrush _grayBrush = Brushes.Gray;
 		private readonly SolidColorBrush _redBrush = new SolidColorBrush(Color.FromRgb(237, 72, 106));
 		private readonly BitmapImage _blueSpeakBitmap = new BitmapImage(new Uri("pack://application:,,,/Translator.WPF;component/Resources/2019/Sound_24px@2x-1.png"));
@@ -140,6 +142,7 @@ namespace Evnelor.Translator.WPF
 				var sourceCode = SourceLanguage?.Code;
 				var targetCode = TargetLanguage?.Code;
 
+				var lookupNumber = ++_lookupNumber;
 				lbDictionary.ItemsSource = null;
 				// hack for removing event subscriptions
 				var paragraph = rtbSynonymsResult.Document.Blocks.FirstBlock as Paragraph;
@@ -197,6 +200,12 @@ namespace Evnelor.Translator.WPF
 					{
 						Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
 						{
+							// A later lookup has cleared the panel; its own results go there.
+							if (lookupNumber != _lookupNumber)
+							{
+								return;
+							}
+
 							IsBusy = false;
 
 							var partsOfSpeech = lexicalMeaningResponse?.Result?.PartsOfSpeech;
@@ -282,6 +291,11 @@ namespace Evnelor.Translator.WPF
 													});
 
 													var closingExampleQuote = arrMeaning.IndexOf('\"', examplePos + 1);
+													// An example with no closing quote runs to the end.
+													if (closingExampleQuote < 0)
+													{
+														closingExampleQuote = arrMeaning.Length - 1;
+													}
 													var example = arrMeaning.Substring(examplePos, closingExampleQuote - examplePos + 1);
 													paragraph.Inlines.Add(new Run(example)
 													{

@@ -43,9 +43,9 @@ namespace Evnelor.Translator.WPF
         {
             _filter = value;
             // A fresh view on every call, so its Filter starts null and the combined delegate is
-            // just the name predicate.
+            // just the name predicate. It keeps this call's value, which ResetFilter does not clear.
             _cvDataFilterName = new ListCollectionView(this);
-            _cvDataFilterName.Filter = _cvDataFilterName.Filter + (p => ((WrappedDownloadItem)p).LanguageName.IndexOf(_filter, StringComparison.OrdinalIgnoreCase) > -1);
+            _cvDataFilterName.Filter = _cvDataFilterName.Filter + (p => ((WrappedDownloadItem)p).LanguageName.IndexOf(value, StringComparison.OrdinalIgnoreCase) > -1);
             this.OnPropertyChanged("View");
         }
 
@@ -63,5 +63,8 @@ namespace Evnelor.Translator.WPF
         {
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
         }
+
+        // The collection's own Count and indexer notifications reach the handlers of this event.
+        protected override void OnPropertyChanged(PropertyChangedEventArgs e) => this.PropertyChanged?.Invoke(this, e);
     }
 }

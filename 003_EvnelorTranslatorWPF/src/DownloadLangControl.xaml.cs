@@ -180,7 +180,9 @@ namespace Evnelor.Translator.WPF
                     }
 
                     // installed winspeech voices
-                    var installedVoices = new SpeechSynthesizer().GetInstalledVoices();
+                    var synthesizer = new SpeechSynthesizer();
+                    var installedVoices = synthesizer.GetInstalledVoices();
+                    synthesizer.Dispose();
                     var voices = installedVoices?.Select(v => v.VoiceInfo.Culture.TwoLetterISOLanguageName).Distinct();
 
                     DirectoryInfo diModels = new DirectoryInfo(_settingsService.GetModelsFolder());
@@ -524,7 +526,9 @@ namespace Evnelor.Translator.WPF
                             {
                                 di.DownloadState = DownloadState.NotInstalled;
                             }
-                            Downloader?.DeleteInstalledItem(di);
+                            // A cancelled confirmation leaves the item installed, and its record too.
+                            if (di.DownloadState == DownloadState.NotInstalled)
+                                Downloader?.DeleteInstalledItem(di);
                         }
                         else
                         {

@@ -16,6 +16,7 @@ namespace Evnelor.Translator.WPF
     private static ResourceHelper _instance = null;
     private Assembly _assembly = null;
     private IEnumerable<object> _resourcePaths = null;
+    private Assembly _resourcePathsAssembly = null;
 
     #endregion
 
@@ -52,10 +53,13 @@ namespace Evnelor.Translator.WPF
 
     public bool ResourceExists(Assembly assembly, string resourcePath)
     {
-      // Paths are cached from the first assembly checked. Later calls with a different assembly
-      // still search that first list.
-      if (_resourcePaths == null)
+      // Paths are kept for the last assembly checked. A call with a different assembly takes
+      // that assembly's list.
+      if (_resourcePaths == null || _resourcePathsAssembly != assembly)
+      {
         _resourcePaths = GetResourcePaths(assembly);
+        _resourcePathsAssembly = assembly;
+      }
 
       // The input is lower-cased because WPF stores keys in the ".g" resource set in lower case.
       return _resourcePaths.Contains(resourcePath.ToLowerInvariant());

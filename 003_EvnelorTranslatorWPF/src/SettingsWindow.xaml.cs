@@ -961,10 +961,10 @@ namespace Evnelor.Translator.WPF
                 if (gridAccountCreate.IsValid() && _accountModel != null)
                 {
                     var response = await _activationService.RegisterUser(_accountModel.Username, _accountModel.Email, _accountModel.Password);
-                    if (response != null && response.ErrorMessage == null)
+                    if (response != null && response.ErrorMessage == null && (response.ErrorCode == null || response.ErrorCode == REGISTRATION_DUPLICATE_ERROR))
                     {
                         // An error code can arrive without an error message. Any code is recorded,
-                        // but only the duplicate-email code gets special handling.
+                        // but only the duplicate-email code is handled here; others are errors below.
                         if (response.ErrorCode != null)
                         {
                             _analyticsService.RecordEvent("Setting screen", "Account - Creating account - Error Alert", new Dictionary<string, object> { ["error_code"] = response.ErrorCode });
@@ -1000,8 +1000,8 @@ namespace Evnelor.Translator.WPF
                         }
                         else
                         {
-                            // Every other response without an error message counts as a successful
-                            // registration.
+                            // A response with neither an error message nor a code counts as a
+                            // successful registration.
                             UserInfo = response?.Data?.User;
                             success = true;
                         }

@@ -119,10 +119,10 @@ namespace Evnelor.Translator.WPF
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            this.DialogResult = false;
-            // Set before Close so Window_Closed reports "Cancel". A close after success or from
-            // the title bar reports "Close".
+            // Set before DialogResult, which closes a modal window at once, so Window_Closed
+            // reports "Cancel". A close after success or from the title bar reports "Close".
             _isCancelled = true;
+            this.DialogResult = false;
             this.Close();
         }
         private bool _isCancelled = false;

@@ -12,9 +12,9 @@ namespace Evnelor.Translator.WPF.Converters
             {
                 double size = 0;
                 foreach (WrappedDownloadItem item in group.Items)
-                    size += Math.Round(item.Size / 1048576d);
+                    size += item.Size / 1048576d;
 
-                return $"{size}mb";
+                return $"{Math.Round(size)}mb";
             }
             else
                 return null;
