@@ -437,7 +437,7 @@ namespace Evnelor.Translator.WPF
                                                     }
                                                     string translateResult = translateResponse?.TranslatedText;
 
-                                                    // The target text and history are updated only when
+                                                    // The target text and history get the result only when
                                                     // there was no error and the result is not blank.
                                                     if (error == null && !string.IsNullOrWhiteSpace(translateResult))
                                                     {
@@ -445,6 +445,12 @@ namespace Evnelor.Translator.WPF
 
                                                         _mainWindow.TargetText = translateResult;
                                                         _mainWindow.AddHistoryItem(_mainWindow.SourceText, translateResult, translateResponse.From, translateResponse.Transliteration);
+                                                    }
+                                                    else if (error != null)
+                                                    {
+                                                        // A failed translation clears the old result and is shown to the user.
+                                                        _mainWindow.TargetText = string.Empty;
+                                                        MessageBox.Show(Application.Current.MainWindow, $"{Application.Current.TryFindResource("msgErrorContent")} {error.Message}", $"{Application.Current.TryFindResource("_loc_alert_title_error")}", MessageBoxButton.OK, MessageBoxImage.Error);
                                                     }
 
                                                     StaysOpen = temp;

@@ -58,9 +58,11 @@ namespace Evnelor.Translator.WPF
     {
       // Windows 10 is detected from the ProductName prefix, not from version numbers. Any
       // exception here is caught by OpenSpeechSettings.
-      RegistryKey rkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
-      var productName = (string)rkey.GetValue("ProductName");
-      return productName.StartsWith("Windows 10");
+      using (RegistryKey rkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+      {
+        var productName = (string)rkey.GetValue("ProductName");
+        return productName.StartsWith("Windows 10");
+      }
     }
 
         public static void FocusProcessWindow(Process process)

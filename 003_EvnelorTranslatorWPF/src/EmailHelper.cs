@@ -79,7 +79,7 @@ namespace Evnelor.Translator.WPF
             {
                 appVersion = $"v{Assembly.GetExecutingAssembly().GetName().Version}",
                 appPlatform = "windowsDesktop",
-                appLanguage = Thread.CurrentThread.CurrentUICulture.EnglishName.Replace("-", "_"),
+                appLanguage = Thread.CurrentThread.CurrentUICulture.Name.Replace("-", "_"),
                 appPaid = await GSP.Get<ISettingsService>().GetIsPaidVersion(),
                 feedBackEmail = feedBackEmail,
                 uuid = GSP.Get<ISettingsService>().GetAppUuid(),

@@ -166,7 +166,8 @@ namespace Evnelor.Translator.WPF
         {
             // This is a separate thread because the loop blocks in Thread.Sleep. Each flip is
             // marshalled back to the UI thread through the dispatcher.
-            Thread a = new Thread(new ThreadStart(autoflip));
+            // As a background thread it does not keep the process alive after shutdown.
+            Thread a = new Thread(new ThreadStart(autoflip)) { IsBackground = true };
             a.Start();
         }
 

@@ -32,6 +32,9 @@ namespace Evnelor.Translator.WPF
             {
                 _tokenSource = new CancellationTokenSource();
                 _ct = _tokenSource.Token;
+                // The loop keeps its own token, so a play started after Stop does not hide the
+                // cancellation from a loop that has not exited yet.
+                var ct = _ct;
 
                 _playingAsync = true;
 
@@ -47,19 +50,23 @@ namespace Evnelor.Translator.WPF
                         Play();
                         while (DateTime.Now < stopAt)
                         {
-                            _ct.ThrowIfCancellationRequested();
+                            ct.ThrowIfCancellationRequested();
                             await Task.Delay(10);
                         }
 
                     }
                     catch (Exception)
                     {
-                        // Reached on cancellation or when reading the length fails.
-                        base.Stop();
+                        // Reached on cancellation or when reading the length fails. A play that
+                        // has already been followed by a new one leaves the new sound playing.
+                        if (ct == _ct)
+                            base.Stop();
                     }
                     finally
                     {
-                        OnSoundFinished();
+                        // A play cancelled by Stop was already reported there.
+                        if (!ct.IsCancellationRequested)
+                            OnSoundFinished();
                     }
                 }, _ct);
             }
@@ -68,7 +75,7 @@ namespace Evnelor.Translator.WPF
         /// <summary>
         /// Hides SoundPlayer.Stop, so it runs only through a SoundPlayerEx reference. During an
         /// async play it only cancels, and the loop then stops the sound. SoundFinished fires here
-        /// and again from the loop's finally.
+        /// only, not again from the loop's finally.
         /// </summary>
         public void Stop()
         {

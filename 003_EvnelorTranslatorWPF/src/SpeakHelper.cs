@@ -213,7 +213,9 @@ namespace Evnelor.Translator.WPF
             catch (Exception ex)
             {
                 // Any failure is shown to the user with full exception details, and false is
-                // returned.
+                // returned. Nothing is speaking then, so later requests are accepted again.
+                State = SynthesizerState.Paused;
+                IsDownloading = false;
                 MessageBox.Show($"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}\n{Application.Current.TryFindResource("msgDetailsContent")} {ex.ToString()}", $"{Application.Current.TryFindResource("_loc_alert_title_error")}", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;
