@@ -38,7 +38,7 @@ namespace Evnelor.Translator.WPF
                 var extension = Path.GetExtension(fileName);
                 _analyticsService?.RecordEvent("Main screen", "Open file", new Dictionary<string, object>() { { "format", extension } });
 
-                switch (extension)
+                switch (extension.ToLowerInvariant())
                 {
                     case ".bmp":
                     case ".jpg":

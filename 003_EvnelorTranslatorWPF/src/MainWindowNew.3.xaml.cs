@@ -272,13 +272,17 @@ namespace Evnelor.Translator.WPF
                         $"{Application.Current.TryFindResource("msgDeleteAllItemsConfirm")}",
                         $"{Application.Current.TryFindResource("msgConfirmationTitle")}", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
                 {
-                    // Each item is removed from storage and its favourite deleted online, one
-                    // await at a time. If any call throws, the loop stops, neither in-memory list
-                    // is cleared, and the exception is only logged.
-                    foreach (var item in _historyItems)
+                    // Each item is removed from storage and from both lists, and its favourite
+                    // deleted online when the service exists, one await at a time. If any call
+                    // throws, the loop stops, the lists keep the items not yet removed, and the
+                    // error is shown.
+                    foreach (var item in _historyItems.ToList())
                     {
                         _storageService.RemoveHistoryItem(item);
-                        await _onlineTranslationService.DeleteFavourite(item.FavouriteId);
+                        _historyItems.Remove(item);
+                        _bookmarks.Remove(item);
+                        if (_onlineTranslationService != null)
+                            await _onlineTranslationService.DeleteFavourite(item.FavouriteId);
                     }
                     _bookmarks.Clear();
                     txtBookmarksPrompt.Visibility = Visibility.Visible;
@@ -289,6 +293,8 @@ namespace Evnelor.Translator.WPF
             catch (Exception ex)
             {
                 Log.Warn(ex.Message, ex);
+                System.Windows.MessageBox.Show($"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}",
+                    $"{Application.Current.TryFindResource("_loc_alert_title_error")}", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -349,13 +355,15 @@ namespace Evnelor.Translator.WPF
                         $"{Application.Current.TryFindResource("msgConfirmationTitle")}", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
                 {
                     // Bookmarks are unmarked and kept in history, not deleted. The same failure
-                    // rule applies: a throw stops the loop, _bookmarks stays as it was, and the
-                    // exception is logged.
-                    foreach (var item in _bookmarks)
+                    // rule applies: a throw stops the loop, _bookmarks keeps the items not yet
+                    // unmarked, and the error is shown.
+                    foreach (var item in _bookmarks.ToList())
                     {
                         item.IsFavourite = false;
                         _storageService.UpdateHistoryItem(item);
-                        await _onlineTranslationService.DeleteFavourite(item.FavouriteId);
+                        _bookmarks.Remove(item);
+                        if (_onlineTranslationService != null)
+                            await _onlineTranslationService.DeleteFavourite(item.FavouriteId);
                     }
                     _bookmarks.Clear();
                     txtBookmarksPrompt.Visibility = Visibility.Visible;
@@ -364,6 +372,8 @@ namespace Evnelor.Translator.WPF
             catch (Exception ex)
             {
                 Log.Warn(ex.Message, ex);
+                System.Windows.MessageBox.Show($"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}",
+                    $"{Application.Current.TryFindResource("_loc_alert_title_error")}", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -397,42 +407,46 @@ namespace Evnelor.Translator.WPF
 
         private void RefreshBackensterConfig()
         {
-            // This flag stops refreshes from overlapping. It is cleared only when the action
-            // reaches its last line. If the action throws, DoAsync logs the exception and the flag
-            // stays set.
+            // This flag stops refreshes from overlapping. It is cleared when the action ends, also
+            // when it throws; DoAsync then logs the exception.
             if (!_isRefreshingBackenster)
             {
                 _isRefreshingBackenster = true;
                 DoAsync(() =>
                 {
-                    var response = _activationService.GetBackensterConfig();
-                    var config = response?.Config;
-
-                    // A null response or Config keeps the previous values. Both fields are
-                    // replaced together under the lock, so readers that take the lock always see a
-                    // matching pair.
-                    if (config != null)
+                    try
                     {
-                        lock (_backensterLock)
+                        var response = _activationService.GetBackensterConfig();
+                        var config = response?.Config;
+
+                        // A null response or Config keeps the previous values. Both fields are
+                        // replaced together under the lock, so readers that take the lock always see a
+                        // matching pair.
+                        if (config != null)
                         {
-                            _backensterResponse = response;
-                            _backensterConfig = config;
+                            lock (_backensterLock)
+                            {
+                                _backensterResponse = response;
+                                _backensterConfig = config;
+                            }
                         }
-                    }
 
-                    if (_backensterTimer == null)
+                        if (_backensterTimer == null)
+                        {
+                            // The interval is one hour. The timer is created on the worker thread but
+                            // bound to this window's Dispatcher, so Tick runs on the UI thread.
+                            _backensterTimer = new System.Windows.Threading.DispatcherTimer(new TimeSpan(1, 0, 0),
+                                System.Windows.Threading.DispatcherPriority.Normal, backensterTimer_Tick, this.Dispatcher);
+                        }
+                        // Stop then Start restarts the full hour from now, so the next refresh comes
+                        // one hour after this one ends.
+                        _backensterTimer.Stop();
+                        _backensterTimer.Start();
+                    }
+                    finally
                     {
-                        // The interval is one hour. The timer is created on the worker thread but
-                        // bound to this window's Dispatcher, so Tick runs on the UI thread.
-                        _backensterTimer = new System.Windows.Threading.DispatcherTimer(new TimeSpan(1, 0, 0),
-                            System.Windows.Threading.DispatcherPriority.Normal, backensterTimer_Tick, this.Dispatcher);
+                        _isRefreshingBackenster = false;
                     }
-                    // Stop then Start restarts the full hour from now, so the next refresh comes
-                    // one hour after this one ends.
-                    _backensterTimer.Stop();
-                    _backensterTimer.Start();
-
-                    _isRefreshingBackenster = false;
                 });
             }
         }

@@ -306,8 +306,11 @@ namespace Evnelor.Translator.WPF
                             }
 
                             // The temporary RTF file is deleted whether or not the conversion
-                            // succeeded.
+                            // succeeded. A failed conversion is then shown like any other save
+                            // error, and the save returns false.
                             File.Delete(rtfPath);
+                            if (!convertResult.IsSuccessful)
+                                throw new TranslateException(convertResult.ErrorMessage);
                         }
                     }
 
@@ -367,6 +370,7 @@ namespace Evnelor.Translator.WPF
                 {
                     TextRange range = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
                     range.Save(stream, DataFormats.Xaml);
+                    stream.Position = 0;
 
                     TextRange textRange = new TextRange(flowDocument.ContentStart, flowDocument.ContentEnd);
                     textRange.Load(stream, DataFormats.Xaml);
@@ -445,7 +449,7 @@ namespace Evnelor.Translator.WPF
             // task; failures to start the mail handler are only logged.
             try
             {
-                var url = "mailto:?subject=" + title + "&body=" + content;
+                var url = "mailto:?subject=" + Uri.EscapeDataString(title) + "&body=" + Uri.EscapeDataString(content);
                 Process.Start(url);
             }
             catch (Exception ex)

@@ -247,13 +247,12 @@ namespace Evnelor.Translator.WPF
                 {
                     imageGrid.Visibility = Visibility.Collapsed;
                     // Detached so loading content does not trigger the selection handler. It is
-                    // reattached after loading.
+                    // reattached in the finally block below, also when loading fails.
                     rtbSource.SelectionChanged -= rtbSource_SelectionChanged;
 
                     var fileInfo = new FileInfo(fileName);
-                    // Extensions are compared case-sensitively, so ".RTF" or ".TXT" take the
-                    // document-translation branch.
-                    if (fileInfo.Extension == ".rtf")
+                    // Extensions are compared in lower case, so ".RTF" loads as ".rtf" does.
+                    if (fileInfo.Extension.ToLowerInvariant() == ".rtf")
                     {
                         using (FileStream s = fileInfo.OpenRead())
                         {
@@ -264,7 +263,7 @@ namespace Evnelor.Translator.WPF
                             rtbSource.Selection.Load(s, System.Windows.DataFormats.Rtf);
                         }
                     }
-                    else if (fileInfo.Extension == ".txt")
+                    else if (fileInfo.Extension.ToLowerInvariant() == ".txt")
                     {
                         SourceText = File.ReadAllText(fileInfo.FullName);
                     }
@@ -272,7 +271,6 @@ namespace Evnelor.Translator.WPF
                     {
                         await TranslateFile(fileInfo, isOfflineTranslate);
                     }
-                    rtbSource.SelectionChanged += rtbSource_SelectionChanged;
                     _currentFile = fileInfo;
                     Title = $"{TryFindResource("_loc_mac_cylania")} ({fileInfo.Name})";
                     _fileHasChanges = false;
@@ -291,6 +289,13 @@ namespace Evnelor.Translator.WPF
                 _analyticsService?.RecordEvent("Main screen", "File error", new System.Collections.Generic.Dictionary<string, object>() { { "error", ex.Message } });
                 System.Windows.MessageBox.Show($"{Application.Current.TryFindResource("msgErrorContent")} {ex.Message}\n{Application.Current.TryFindResource("msgDetailsContent")} {ex}",
                     $"{Application.Current.TryFindResource("_loc_alert_title_error")}", System.Windows.MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                // Removed first, so the handler is attached once whether or not it was detached
+                // above.
+                rtbSource.SelectionChanged -= rtbSource_SelectionChanged;
+                rtbSource.SelectionChanged += rtbSource_SelectionChanged;
             }
         }
         
@@ -351,10 +356,11 @@ namespace Evnelor.Translator.WPF
             };
 
             var translateResult = new TranslateFileResult();
+            var isSavedByUser = false;
 
             var progressData = new MainWindowProgressData() {IsFileTranslationInProgress = true, CancellationToken = cancellationToken};
             var stopwatch = Stopwatch.StartNew();
-            if (fileInfo.Extension == ".pdf")
+            if (fileInfo.Extension.ToLowerInvariant() == ".pdf")
             {
                 UpdateProgress("converting", null);
                 await DoAsyncWithWaiter(async () =>
@@ -368,7 +374,7 @@ namespace Evnelor.Translator.WPF
                     TargetText = translateResult.ResultText;
                 }
             }
-            else if (fileInfo.Extension == ".docx")
+            else if (fileInfo.Extension.ToLowerInvariant() == ".docx")
             {
                 var rtfContent = string.Empty;
                 if (!translateParams.IsOfflineTranslate)
@@ -438,8 +444,9 @@ namespace Evnelor.Translator.WPF
                 if (translateResult.IsSuccess)
                 {
                     // Other formats are offered for saving. SaveFileAs returns null on cancel, so
-                    // nothing is moved or opened later.
+                    // nothing is opened later; a saved file is opened where the user put it.
                     translateResult.ResultPath = SaveFileAs(translateResult.ResultPath);
+                    isSavedByUser = true;
                 }
             }
 
@@ -464,7 +471,7 @@ namespace Evnelor.Translator.WPF
 
             var eventParams = new System.Collections.Generic.Dictionary<string, object>()
             {
-                ["time_sec"] = stopwatch.Elapsed.Seconds,
+                ["time_sec"] = (int)stopwatch.Elapsed.TotalSeconds,
                 ["language_from"] = translateParams.SourceLanguage,
                 ["language_to"] = translateParams.TargetLanguage,
                 ["kilobytes"] = (translateParams.SourceFileInfo.Length / 1024).ToString("D"),
@@ -504,9 +511,9 @@ namespace Evnelor.Translator.WPF
 
             if (!string.IsNullOrWhiteSpace(translateResult.ResultPath) && File.Exists(translateResult.ResultPath))
             {
-                // If moving to Documents fails, null is returned and the original path is opened
-                // instead.
-                var fileName = await MoveFileToDocuments(translateResult.ResultPath) ?? translateResult.ResultPath;
+                // A file the user saved is not moved. If moving to Documents fails, null is
+                // returned and the original path is opened instead.
+                var fileName = (isSavedByUser ? null : await MoveFileToDocuments(translateResult.ResultPath)) ?? translateResult.ResultPath;
                 // This one-argument overload hands the path to the shell to open in its associated
                 // program. The two-argument overload, which loads into the editors, is not called
                 // here.

@@ -188,15 +188,14 @@ namespace Evnelor.Translator.WPF
 
                 if (!string.IsNullOrWhiteSpace(fileName) && File.Exists(fileName))
                 {
-                    string extension = Path.GetExtension(fileName);
+                    string extension = Path.GetExtension(fileName).ToLowerInvariant();
                     // The format list depends on whether the online service exists and its server
                     // answers. With no service, the offline list is used.
                     bool isOffline = _onlineTranslationService == null ||
                                      !_onlineTranslationService.CheckServerAvailable();
                     string[] supportedFormats = isOffline ? _supportedOfflineFormats : _supportedOnlineFormats;
 
-                    // The extension is compared by exact string, so it must match the case in the
-                    // lists.
+                    // The extension is compared in lower case, as the lists hold it.
                     if (supportedFormats.Contains(extension))
                     {
                         // The current text, file and title are reset before any branch opens the

@@ -69,6 +69,11 @@ namespace Evnelor.Translator.WPF
                         // Get all run elements in the paragraphs
                         var runs = p.Elements().Where(x => x?.Name?.LocalName == "r").ToList();
 
+                        // Do not process paragraphs with a run that holds more than its properties
+                        // and one text, such as a break, a tab or an image, which merging would drop
+                        if (runs.Any(r => r.Elements().Count(x => x.Name.LocalName != "rPr") != 1
+                            || !r.Elements().Any(x => x.Name.LocalName == "t"))) continue;
+
                         // Process 'runs' if there are at least one run in the paragraph
                         if (runs.Count > 0)
                         {
@@ -241,9 +246,9 @@ namespace Evnelor.Translator.WPF
                 imageGrid.Visibility = Visibility.Hidden;
 
                 var fileInfo = new FileInfo(fileName);
-                // The extension comparison is case-sensitive: only a lowercase ".mp3" is
-                // converted, and other files go to recognition as they are.
-                if (fileInfo.Extension == ".mp3")
+                // An ".mp3" in any case is converted, and other files go to recognition as they
+                // are.
+                if (fileInfo.Extension.ToLowerInvariant() == ".mp3")
                     fileInfo = new FileInfo(ConvertHelper.ConvertMp3ToWav(fileInfo));
 
                 var resultText = string.Empty;
@@ -264,12 +269,12 @@ namespace Evnelor.Translator.WPF
                         {
                             try
                             {
-                                // The read is retried every 100 ms with no limit until it
-                                // succeeds; any exception, not only a sharing lock, leads to
-                                // another try.
+                                // The read is retried every 100 ms while another process holds
+                                // the file (a sharing violation, Win32 error 32); any other
+                                // exception ends the wait and is shown.
                                 fileBytes = File.ReadAllBytes(fileInfo.FullName);
                             }
-                            catch (Exception ex)
+                            catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32)
                             {
                                 Log.Warn(ex.Message, ex);
                                 await Task.Delay(100);
@@ -310,9 +315,14 @@ namespace Evnelor.Translator.WPF
                         {
                             recognizer.SetInputToWaveFile(fileInfo.FullName);
                             recognizer.LoadGrammar(new DictationGrammar());
-                            var result = recognizer.Recognize();
+                            // Each Recognize call returns one phrase, and null at the end of the
+                            // file or when nothing more is recognized.
+                            var phrases = new List<string>();
+                            RecognitionResult result;
+                            while ((result = recognizer.Recognize()) != null)
+                                phrases.Add(result.Text);
 
-                            resultText = result.Text;
+                            resultText = string.Join(" ", phrases);
                         }
                         return Task.CompletedTask;
                     }, true, progressData);
